@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ZalraRia.Meadworks.Contracts;
+using ZalraRia.Cyribex.Contracts;
 namespace ZalraRia.Burrow {
 /// <summary>
 /// Plans which stacks pay a crafting cost, drawing from the player's own pack first, then from

@@ -138,6 +138,13 @@ public sealed class DurableInventoryParticipant
         }
         catch (Exception ex) { return Recovery("Persistence" + ex.GetType().Name); }
     }
+    public InventoryDecision RetryRecovery(string id)
+    {
+        // Only a Decided record waits for recovery; it goes forward as Commit takes it. Any other
+        // record reports its status unchanged.
+        var record = journal.Find(id);
+        return record != null && record.State == InventoryDecision.Decided ? Commit(id) : Status(id);
+    }
     private InventoryDecision Recovery(string code)
     {
         (store as IInventoryRecoveryDiagnostics)?.RecoveryRequired(code);

@@ -1,4 +1,4 @@
-using ZalraRia.Meadworks.Contracts;
+using ZalraRia.Cyribex.Contracts;
 
 namespace ZalraRia.Burrow
 {

@@ -309,3 +309,44 @@ public sealed class InventoryDecisionJournal:IDisposable{
  void Truncate(long complete){if(!stream.CanWrite)throw new InvalidDataException("Incomplete immutable journal copy.");stream.SetLength(complete);stream.Position=complete;stream.Flush(true);}
  public void Dispose(){if(disposed)return;disposed=true;stream.Dispose();}
 }
+
+/// <summary>
+/// Image arrays are copied on the way in and out, so callers cannot change journal state through
+/// them.
+/// </summary>
+public sealed class InventoryDecisionRecord
+{
+    private byte[] before;
+    private byte[] after;
+    private readonly byte[] metadata;
+    public string Id { get; }
+    public string Source { get; }
+    public string Fingerprint { get; }
+    public double Deadline { get; }
+    public InventoryDecision State { get; internal set; }
+    public byte[] Before => (byte[])before.Clone();
+    public byte[] After => (byte[])after.Clone();
+    public byte[] Metadata => (byte[])metadata.Clone();
+
+    internal InventoryDecisionRecord(string id, string source, string fingerprint, double deadline,
+        byte[] before, byte[] after, InventoryDecision state, byte[] metadata = null)
+    {
+        Id = id;
+        Source = source;
+        Fingerprint = fingerprint;
+        Deadline = deadline;
+        this.before = (byte[])before.Clone();
+        this.after = (byte[])after.Clone();
+        this.metadata = metadata == null ? Array.Empty<byte>() : (byte[])metadata.Clone();
+        State = state;
+    }
+
+    /// <summary>
+    /// Only the journal may rebase a record, and only after the Decided frame has been written.
+    /// </summary>
+    internal void Rebase(byte[] before, byte[] after)
+    {
+        this.before = (byte[])before.Clone();
+        this.after = (byte[])after.Clone();
+    }
+}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalraRia.Meadworks.Contracts;
+using ZalraRia.Cyribex.Contracts;
 
 namespace ZalraRia.Burrow
 {

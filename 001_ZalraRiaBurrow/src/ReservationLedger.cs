@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using ZalraRia.Meadworks.Contracts;
+using ZalraRia.Cyribex.Contracts;
 
 namespace ZalraRia.Burrow
 {
