@@ -23,6 +23,7 @@ using Jotunn.Utils;
 using UnityEngine;
 
 namespace Burrow;
+using Version = System.Version;
 
 /// <summary>
 /// Every player must have it and minor versions must agree, because settings and storage actions

@@ -8,8 +8,8 @@ using Burrow.Integration;
 
 using ZalraRia.Burrow;
 using ZalraRia.Burrow.Embedded;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 
 using TMPro;
 
@@ -17,77 +17,6 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace Burrow.Capacity;
-
-public static class PreviewSettings
-{
-    public const string Section = "5a. Chest Preview";
-
-    const string Requires = "Requires Chest Preview: Enabled.";
-
-    public static ConfigEntry<bool> Enabled { get; private set; } = null!;
-    public static ConfigEntry<KeyboardShortcut> ToggleKey { get; private set; } = null!;
-    public static ConfigEntry<bool> ShowItemIcons { get; private set; } = null!;
-    public static ConfigEntry<bool> ShowQuality { get; private set; } = null!;
-
-    public static ConfigEntry<PreviewSort> SortBy { get; private set; } = null!;
-    public static ConfigEntry<bool> SortDescending { get; private set; } = null!;
-    public static ConfigEntry<bool> CombineStacks { get; private set; } = null!;
-
-    public static ConfigEntry<int> Columns { get; private set; } = null!;
-    public static ConfigEntry<int> MaxEntries { get; private set; } = null!;
-    public static ConfigEntry<float> ColumnWidth { get; private set; } = null!;
-
-    public static ConfigEntry<float> PositionX { get; private set; } = null!;
-    public static ConfigEntry<float> PositionY { get; private set; } = null!;
-    public static ConfigEntry<float> Alpha { get; private set; } = null!;
-    public static ConfigEntry<float> BackgroundAlpha { get; private set; } = null!;
-    public static ConfigEntry<string> CapacityFormat { get; private set; } = null!;
-    public static ConfigEntry<bool> HideEmpty { get; private set; } = null!;
-
-    public static void Bind(SyncedConfig.SyncedConfiguration synced)
-    {
-        Enabled = synced.Bind(Section, "Enabled", true, "Looking at a container you could open shows a panel with its contents: item icons, names, quality and counts, and the used slots beside its name. Dungeon and world chests are shown too. While the panel shows a chest, the hover text leaves its content lines out.");
-        ToggleKey = synced.Bind(Section, "Toggle Key", KeyboardShortcut.Empty,
-                                  "Turns the chest preview on and off. Unbound by default; the F8 Meadworks menu has the same switch.");
-
-        ShowItemIcons = synced.Bind(Section, "Show Item Icons", true,
-                                 "Each row starts with the item's icon.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        ShowQuality = synced.Bind(Section, "Show Quality", true,
-                                 "Items above quality 1 show a star and their quality.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-
-        SortBy = synced.Bind(Section, "Sort By", PreviewSort.Value,
-                                 "Value (the stack's worth), Weight (the stack's weight), Name or Amount.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        SortDescending = synced.Bind(Section, "Sort Descending", false, "Largest (or Z) first. Off: smallest (or A) first, as Solo lists a chest.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        CombineStacks = synced.Bind(Section, "Combine Stacks", true,
-                                 "Stacks of the same item, quality and variant are shown as one row with their counts added up.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-
-        Columns = synced.Bind(Section, "Columns", 1, "Rows are split over this many columns.", false, new AcceptableValueRange<int>(1, 3),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        MaxEntries = synced.Bind(Section, "Max Entries", 24, "At most this many rows, then '+ n more'. 0 shows every row.", false, new AcceptableValueRange<int>(0, 200),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        ColumnWidth = synced.Bind(Section, "Column Width", 284f, "Width of one column of the panel, in interface units.", false, new AcceptableValueRange<float>(120, 600),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-
-        PositionX = synced.Bind(Section, "Position X", 0.641f, "The panel's left edge, as a fraction of the screen width.", false, new AcceptableValueRange<float>(0, 1),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        PositionY = synced.Bind(Section, "Position Y", 0.551f, "The panel's middle, as a fraction of the screen height from the bottom.", false, new AcceptableValueRange<float>(0, 1),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        Alpha = synced.Bind(Section, "Alpha", 1f, "Opacity of the whole panel.", false, new AcceptableValueRange<float>(0.1f, 1),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        BackgroundAlpha = synced.Bind(Section, "Background Alpha", 0.4f, "Opacity of the panel's background only.", false, new AcceptableValueRange<float>(0, 1),
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-        CapacityFormat = synced.Bind(Section, "Capacity Format", "{0}/{1}", "Beside the chest's name: {0} used slots, {1} all slots, {2} percent used. Empty hides it.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-
-        HideEmpty = synced.Bind(Section, "Hide Preview For Empty Chests", false, "On: looking at an empty container shows no panel, only the hover prompt. Off (default): the panel shows the empty chest with its name and capacity. Per player (local); the host's settings do not change it.", false, null,
-                                 new ConfigDependency(() => Enabled.Value, () => Requires));
-    }
-}
 
 /// The panel that shows what is inside the container the player is looking at: item icons,
 /// names, quality and counts, plus the used slots and the capacity beside the chest's name.

@@ -1,5 +1,5 @@
 using ZalraRia.Burrow;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible.UI;
 
 namespace Burrow.Core;
 

@@ -4,8 +4,8 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ZalraRia.Burrow;
-using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace Burrow.Core;

@@ -10,6 +10,7 @@ using UnityEngine;
 
 namespace Burrow.Integration
 {
+    using Version = System.Version;
     internal static class ChestSalvageLink
     {
         /// <summary>

@@ -47,10 +47,10 @@ namespace Burrow.Integration
             switch (ZalraRia.Burrow.MultiUserChests.Resolve(
                 Enabled == null || Enabled.Value, SteppedAside, ignored))
             {
-                case ZalraRia.Burrow.MultiUserOutcome.BurrowOwns: return Core.SharedMode.Full;
-                case ZalraRia.Burrow.MultiUserOutcome.StockOwns:
+                case ZalraRia.Burrow.MultiUserOutcome.AllUsers: return Core.SharedMode.Full;
+                case ZalraRia.Burrow.MultiUserOutcome.SteppedAside:
                 // Ignored containers and chests left to the stock game are never shared.
-                case ZalraRia.Burrow.MultiUserOutcome.BurrowOwnsIgnored: return Core.SharedMode.Off;
+                case ZalraRia.Burrow.MultiUserOutcome.Ignored: return Core.SharedMode.Off;
                 // Any other outcome falls back to the Shared Chests setting.
                 default: return stock;
             }

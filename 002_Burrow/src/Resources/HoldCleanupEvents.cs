@@ -101,23 +101,3 @@ internal static class HoldCleanupEvents
     [HarmonyPatch(typeof(ZNetView), nameof(ZNetView.OnDestroy))]
     private static class DestroyHook { [HarmonyPrefix] private static void Prefix(ZNetView __instance) => ForgetView(__instance); }
 }
-
-/// <summary>Serialized inventory snapshot used for valuation.</summary>
-internal sealed class NativeImage
-{
-    internal string Id;
-    internal int Width, Height;
-    internal byte[] Data;
-    /// <summary>
-    /// Data is cloned, so changes to the copy's bytes do not reach this image.
-    /// </summary>
-    internal NativeImage Copy() => new() { Id = Id, Width = Width, Height = Height, Data = (byte[])Data.Clone() };
-    internal Inventory Load()
-    {
-        var result = new Inventory("Burrow payment snapshot", null, Width, Height);
-        result.Load(new ZPackage(Data));
-        foreach (var item in result.GetAllItems())
-            item.m_durability = ZalraRia.Burrow.SavedDurability.Exact(item.m_durability);
-        return result;
-    }
-}

@@ -12,6 +12,7 @@ using UnityEngine;
 
 namespace Burrow.Resources
 {
+    using Version = System.Version;
     /// <summary>Native inventory mutation guard.</summary>
     internal static class NativeInventoryGuards
     {
@@ -549,37 +550,6 @@ namespace Burrow.Resources
             /// </summary>
             private static bool Prefix(Humanoid user) =>
                 Applying || user == null || !Held(user.GetInventory());
-        }
-    }
-
-    /// <summary>Whether any live container could carry Burrow's native resource marker.</summary>
-    internal static class NativeReleaseGuard
-    {
-        // Fails closed: any error while scanning counts as a possible hold.
-        internal static bool MayHaveHold(string source)
-        {
-            // Any exception while scanning counts as a possible hold.
-            try
-            {
-                return Burrow.Core.ContainerScan.AnyTracked(source, Matches);
-            }
-            catch
-            {
-                return true;
-            }
-        }
-
-        private static bool Matches(Container chest, string source)
-        {
-            ZNetView view = chest.m_nview;
-            if (view == null || !view.IsValid()) return false;
-            ZDO zdo = view.GetZDO();
-            // Also counts as a possible hold when the ZDO is missing, or when the view or its ZDO
-            // changed while being checked.
-            return zdo == null ||
-                zdo.GetString("burrow.resource-hold", "") == source ||
-                !ReferenceEquals(chest.m_nview, view) || !view.IsValid() ||
-                !ReferenceEquals(view.GetZDO(), zdo);
         }
     }
 }

@@ -15,6 +15,7 @@ using Burrow.Shared;
 using ZalraRia.Burrow;
 using ZalraRia.Cyribex.Contracts;
 using UnityEngine;
+using ItemData = ItemDrop.ItemData;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace Burrow.Resources;
@@ -28,6 +29,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
     /// </summary>
     private readonly int unityThread = Thread.CurrentThread.ManagedThreadId;
     private readonly HashSet<Inventory> heldInventories = new HashSet<Inventory>();
+    private readonly ZalraRia.Burrow.ChestTakeRecovery salvageRecovery = new();
     private string actor = "";
     private int queued;
     private bool disposed;
@@ -151,20 +153,20 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         var state = ReservationAnswers.State(answer);
         return new ResourceReservationResult(
             state,
-            state == AsyncReservationState.Failed ? null : new Reservation(this, context, Key(context), state));
+            state == AsyncReservationState.Rejected ? null : new Reservation(this, context, Key(context), state));
     }
 
     private static ResourceReservationResult Wait(double deadline)
     {
         return new ResourceReservationResult(
-            Time.realtimeSinceStartupAsDouble < deadline ? AsyncReservationState.Pending : AsyncReservationState.Failed, null);
+            Time.realtimeSinceStartupAsDouble < deadline ? AsyncReservationState.InProgress : AsyncReservationState.Rejected, null);
     }
 
     private ResourceReservationResult Defer(RequestWait wait, string reason, int sources = 0, SourceReadiness readiness = null)
     {
         var result = Wait(wait.Deadline);
         // Once the deadline passes the reason gets a _deadline suffix and the request fails.
-        Diagnose(wait, result.State == AsyncReservationState.Pending ? reason : reason + "_deadline", sources, readiness);
+        Diagnose(wait, result.State == AsyncReservationState.InProgress ? reason : reason + "_deadline", sources, readiness);
         return result;
     }
 
@@ -361,9 +363,9 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         {
             wait.Start();
             return Reserve(context, frozen, cancellation, wait);
-        }, new ResourceReservationResult(AsyncReservationState.NotFound,
-                new Reservation(this, context, Key(context), AsyncReservationState.NotFound)),
-            result => result.State == AsyncReservationState.Pending, 24,
+        }, new ResourceReservationResult(AsyncReservationState.Unknown,
+                new Reservation(this, context, Key(context), AsyncReservationState.Unknown)),
+            result => result.State == AsyncReservationState.InProgress, 24,
             notQueued: () =>
             {
                 Plugin.Log.LogDebug("Burrow resources reason=not_queued admission=" + Volatile.Read(ref queued) +
@@ -380,7 +382,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         if (costs == null)
         {
             Diagnose(wait, "invalid_costs");
-            return new ResourceReservationResult(AsyncReservationState.Failed, null);
+            return new ResourceReservationResult(AsyncReservationState.Rejected, null);
         }
         if (Unavailable || !Open())
         {
@@ -392,7 +394,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         if (!Active(context, true))
         {
             Diagnose(wait, "context_mismatch");
-            return new ResourceReservationResult(AsyncReservationState.Failed, null);
+            return new ResourceReservationResult(AsyncReservationState.Rejected, null);
         }
         // Empty costs skip normalization and planning; the fingerprint is then the hash of an
         // empty string and the player inventory is journaled unchanged.
@@ -412,7 +414,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             if (existing.Fingerprint != fingerprint)
             {
                 Diagnose(wait, "fingerprint_mismatch");
-                return new ResourceReservationResult(AsyncReservationState.Failed, null);
+                return new ResourceReservationResult(AsyncReservationState.Rejected, null);
             }
             return Result(context, id, participant.Status(id));
         }
@@ -422,14 +424,14 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             if (settledFingerprint != fingerprint)
             {
                 Diagnose(wait, "fingerprint_mismatch");
-                return new ResourceReservationResult(AsyncReservationState.Failed, null);
+                return new ResourceReservationResult(AsyncReservationState.Rejected, null);
             }
             return Result(context, id, settled);
         }
         if (cancellation.IsCancellationRequested)
         {
             Diagnose(wait, "cancelled");
-            return new ResourceReservationResult(AsyncReservationState.Failed, null);
+            return new ResourceReservationResult(AsyncReservationState.Rejected, null);
         }
         // Busy only defers a fresh request that could otherwise pass Active; any other context
         // fails at the next check.
@@ -438,13 +440,13 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             if (Busy)
                 return Defer(wait, "actor_busy");
         }
-        if (!Active(context)) { Diagnose(wait, "inactive"); return new ResourceReservationResult(AsyncReservationState.Failed, null); }
+        if (!Active(context)) { Diagnose(wait, "inactive"); return new ResourceReservationResult(AsyncReservationState.Rejected, null); }
         if (HasBlockedStock(normalized))
             return Defer(wait, "stock_held");
         if ((Plugin.Instance?.Transfers?.IsLocked(Player.m_localPlayer.GetInventory()) ?? false) ||
             NativeInventoryGuards.ForeignInventoryHeld(Player.m_localPlayer.GetInventory(), true))
             return Defer(wait, "player_held");
-        if (!journal.CanAdmit) { Diagnose(wait, "admission_closed"); return new ResourceReservationResult(AsyncReservationState.Failed, null); }
+        if (!journal.CanAdmit) { Diagnose(wait, "admission_closed"); return new ResourceReservationResult(AsyncReservationState.Rejected, null); }
         var sources = Sources(true);
         AllocationPlan plan = null;
         if (normalized.Length > 0 && !AllocationPlanner.TryAllocate(normalized, sources.Select(s => s.Snapshot()).ToArray(), new Dictionary<StackKey, int>(), out plan))
@@ -464,7 +466,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             if (asking || readiness.Remote > 0 || readiness.Unloaded > 0 || readiness.Held > 0 || readiness.InUse > 0 || wait.Awaiting.Count > 0)
                 return Defer(wait, "sources_unready", sources.Count, readiness);
             Diagnose(wait, "insufficient_stock", sources.Count, readiness);
-            return new ResourceReservationResult(AsyncReservationState.Failed, null);
+            return new ResourceReservationResult(AsyncReservationState.Rejected, null);
         }
         var affected = plan == null ? new HashSet<string>() : new HashSet<string>(plan.Allocations.Select(a => a.SourceId));
         var selected = sources.Where(s => affected.Contains(s.Id)).ToArray();
@@ -484,7 +486,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
                 var inv = current.Load();
                 // The loaded copy must re-encode to the captured bytes, otherwise the image cannot
                 // be edited faithfully and the reservation fails.
-                if (!NativeBundleStore.Bytes(inv).AsSpan().SequenceEqual(current.Data)) return new ResourceReservationResult(AsyncReservationState.Failed, null);
+                if (!NativeBundleStore.Bytes(inv).AsSpan().SequenceEqual(current.Data)) return new ResourceReservationResult(AsyncReservationState.Rejected, null);
                 // The slot is the number after the last colon, since chest ids contain colons
                 // themselves; a stack id ending in ":13" in an inventory 8 wide names x 5, y 1.
                 var slot = int.Parse(allocation.StackId[(allocation.StackId.LastIndexOf(':') + 1)..], CultureInfo.InvariantCulture);
@@ -492,7 +494,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
                 // The stack must still carry the planned revision and at least the planned units;
                 // any other change fails rather than paying from altered stock.
                 if (stack == null || NativeSource.Revision(stack) != allocation.Revision || stack.m_stack < allocation.Units)
-                { Diagnose(wait, "stack_changed", sources.Count); return new ResourceReservationResult(AsyncReservationState.Failed, null); }
+                { Diagnose(wait, "stack_changed", sources.Count); return new ResourceReservationResult(AsyncReservationState.Rejected, null); }
                 stack.m_stack -= allocation.Units;
                 // An emptied stack is removed so the after image holds no zero-size item.
                 if (stack.m_stack == 0) inv.GetAllItems().Remove(stack);
@@ -510,7 +512,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         // Only a prepared payment places a hold and locks its inventories.
         if (state == InventoryDecision.Prepared)
         { store.Hold(id, false, hold); RefreshLocks(); }
-        else if (state == InventoryDecision.Failed)
+        else if (state == InventoryDecision.Rejected)
             Diagnose(wait, "prepare_rejected", sources.Count);
         return Result(context, id, state);
     }
@@ -549,11 +551,102 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         return readiness;
     }
 
+    internal int TakeItem(Container chest, ItemData listed, Action deliver)
+    {
+        // Return codes: 0 paid, 1 busy or held, 2 item changed or gone, 3 unavailable. Inventory work
+        // must run on the Unity thread.
+        if (Thread.CurrentThread.ManagedThreadId != unityThread || disposed || chest == null || listed == null || deliver == null) return 3;
+        if (Unavailable || Busy || !Open()) return 3;
+        string? pending = salvageRecovery.PendingId;
+        // A pending salvage must finish before any new take starts, whatever the chest or item asked
+        // for.
+        if (pending is not null) return ContinueSalvage(chest, pending, deliver);
+        if (!Burrow.Integration.ChestSalvageLink.Reachable(chest)) return 3;
+        Player player = Player.m_localPlayer;
+        if (IsLocked(chest.GetInventory()) || NativeInventoryGuards.Held(chest.GetInventory(), true)
+            || NativeInventoryGuards.ForeignHold(chest.m_nview)
+            || Plugin.Instance?.Transfers?.IsLocked(player.GetInventory()) == true
+            || NativeInventoryGuards.Held(player.GetInventory(), true)) return 1;
+        if (!Burrow.Core.ContainerScan.Claim(chest)) return 1;
+        Inventory inventory = chest.GetInventory();
+        Vector2i slot = listed.m_gridPos;
+        ItemData actual = inventory.GetItemAt(slot.x, slot.y);
+        if (actual == null || !TakeIdentity(actual).SequenceEqual(TakeIdentity(listed))
+            || Mathf.Abs(actual.m_durability - listed.m_durability) > .015f) return 2;
+        if (!journal!.CanAdmit) return 3;
+        NativeImage before = new NativeSource(chest, player).Image();
+        Inventory proof = before.Load();
+        // Proof is a round-trip of the chest image; a mismatch means the encoding cannot faithfully
+        // reproduce the chest, so no decision is written.
+        if (!NativeBundleStore.Bytes(proof).SequenceEqual(before.Data)) return 3;
+        ItemData removed = proof.GetItemAt(slot.x, slot.y);
+        if (removed == null) return 2;
+        proof.GetAllItems().Remove(removed);
+        NativeImage after = before.Copy();
+        after.Data = NativeBundleStore.Bytes(proof);
+        byte[] pre = NativeBundleStore.Encode([before]);
+        byte[] post = NativeBundleStore.Encode([after]);
+        // A fresh GUID makes every take a distinct decision, unlike reservations, which are keyed by
+        // request.
+        string id = Hash(Encoding.UTF8.GetBytes("salvage\n" + actor + "\n" + world + "\n"
+            + ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId + "\n" + Guid.NewGuid().ToString("N")));
+        store!.Bind(id, pre, post);
+        int paid = ZalraRia.Burrow.ChestItemTake.Run(participant!, id, Hash(TakeIdentity(listed)), pre, post
+            , () => store.Hold(id, true, 10), deliver, out ZalraRia.Burrow.InventoryDecision state);
+        // Recovery records the outcome and callback so an undelivered item can be paid on a later take
+        // or Tick.
+        salvageRecovery.Observe(id, paid, deliver);
+        if (state == ZalraRia.Burrow.InventoryDecision.Committed
+            || state == ZalraRia.Burrow.InventoryDecision.Aborted
+            || state == ZalraRia.Burrow.InventoryDecision.Rejected) store.Release(id);
+        RefreshLocks();
+        return paid;
+    }
+
+    private int ContinueSalvage(Container chest, string id, Action deliver)
+    {
+        Inventory inventory = chest.GetInventory();
+        if (inventory is null || store is null || participant is null || !store.Contains(id, inventory))
+            return 1;
+        ZalraRia.Burrow.InventoryDecision decision = participant.Commit(id);
+        bool delivered = false;
+        try
+        {
+            delivered = salvageRecovery.Pay(participant, id, decision, deliver);
+        }
+        catch (Exception ex)
+        {
+            Plugin.Log.LogWarning("Burrow chest salvage delivery: " + ex.GetType().Name);
+        }
+        finally
+        {
+            if (decision == ZalraRia.Burrow.InventoryDecision.Committed
+                || decision == ZalraRia.Burrow.InventoryDecision.Aborted
+                || decision == ZalraRia.Burrow.InventoryDecision.Rejected) store.Release(id);
+            RefreshLocks();
+        }
+        // Delivery or a commit counts as success; RecoveryRequired maps to busy, Aborted to item
+        // changed, and anything else to unavailable.
+        return delivered || decision == ZalraRia.Burrow.InventoryDecision.Committed ? 0
+            : decision == ZalraRia.Burrow.InventoryDecision.RecoveryRequired ? 1
+            : decision == ZalraRia.Burrow.InventoryDecision.Aborted ? 2 : 3;
+    }
+
+    private static byte[] TakeIdentity(ItemData item)
+    {
+        ItemData held = item.Clone();
+        held.m_equipped = false;
+        held.m_durability = 0;
+        ZPackage package = new();
+        Burrow.Shared.ItemPacket.Write(package, held);
+        return package.GetArray();
+    }
+
     private ResourceReservationResult Result(AsyncResourceContext context, string id, InventoryDecision state)
     {
         var mapped = Map(state);
         return new ResourceReservationResult(mapped,
-            mapped == AsyncReservationState.Failed || mapped == AsyncReservationState.RolledBack ? null : new Reservation(this, context, id, mapped));
+            mapped == AsyncReservationState.Rejected || mapped == AsyncReservationState.RolledBack ? null : new Reservation(this, context, id, mapped));
     }
 
     private bool HasBlockedStock(IReadOnlyList<ResourceCost> costs)
@@ -568,7 +661,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         var chests = ContainerScan.All();
         // Chests still locked by an open payment, owned here and holding a wanted item, may free
         // up once that payment settles.
-        foreach (var record in journal.Snapshot().Where(r => r.State == InventoryDecision.Prepared || r.State == InventoryDecision.Claimed || r.State == InventoryDecision.Committed && !store.ReceiptConfirmed(r.Source)))
+        foreach (var record in journal.Snapshot().Where(r => r.State == InventoryDecision.Prepared || r.State == InventoryDecision.Decided || r.State == InventoryDecision.Committed && !store.ReceiptConfirmed(r.Source)))
             if (store.Permitted(record.Source, limit))
                 foreach (var inv in store.Inventories(record.Source))
                     if (inv != null && IsLocked(inv) && chests.Any(chest => chest && chest.m_nview && chest.m_nview.IsValid() && chest.m_nview.IsOwner() && chest.GetInventory() == inv) && Has(inv)) return true;
@@ -585,20 +678,20 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
     {
         switch (state)
         {
-            case InventoryDecision.RolledBack: return AsyncReservationState.RolledBack;
+            case InventoryDecision.Aborted: return AsyncReservationState.RolledBack;
             case InventoryDecision.Committed: return AsyncReservationState.Committed;
             case InventoryDecision.Prepared: return AsyncReservationState.Reserved;
-            case InventoryDecision.Failed: return AsyncReservationState.Failed;
-            // Claimed and any other state map to NotFound.
-            default: return AsyncReservationState.NotFound;
+            case InventoryDecision.Rejected: return AsyncReservationState.Rejected;
+            // Decided and any other state map to Unknown.
+            default: return AsyncReservationState.Unknown;
         }
     }
     private Task<AsyncReservationState> Act(AsyncResourceContext context, string id, int operation, CancellationToken cancellation)
     {
         return Queue(() =>
         {
-            if (!Active(context, true) || !Open()) return AsyncReservationState.NotFound;
-            if (Key(context) != id) return AsyncReservationState.Failed;
+            if (!Active(context, true) || !Open()) return AsyncReservationState.Unknown;
+            if (Key(context) != id) return AsyncReservationState.Rejected;
             // Codes: 1 commits, 2 rolls back, 0 reads status. A commit cancelled while still
             // prepared becomes a rollback.
             if (operation == 1 && cancellation.IsCancellationRequested && participant.Status(id) == InventoryDecision.Prepared) operation = 2;
@@ -612,7 +705,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
                     {
                         var early = participant.Rollback(id);
                         // Either settled outcome releases the source's holds.
-                        if (early is InventoryDecision.RolledBack or InventoryDecision.Committed)
+                        if (early is InventoryDecision.Aborted or InventoryDecision.Committed)
                             ReleaseSettled(journal.Find(id)?.Source ?? id);
                         RefreshLocks();
                         return Map(early);
@@ -625,11 +718,11 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             var state = operation == 1 ? participant.Commit(id) : operation == 2 ? participant.Rollback(id) : participant.Status(id);
             // The id leaves committedAtOpen whatever Commit returns.
             if (operation == 1) committedAtOpen.Remove(id);
-            if (state is InventoryDecision.Committed or InventoryDecision.RolledBack)
+            if (state is InventoryDecision.Committed or InventoryDecision.Aborted)
                 ReleaseSettled(journal.Find(id)?.Source ?? id);
             RefreshLocks();
             return Map(state);
-        }, AsyncReservationState.NotFound);
+        }, AsyncReservationState.Unknown);
     }
 
     public void Tick()
@@ -656,7 +749,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             var unresolved = false;
             List<string> settled = null;
             foreach (var record in journal.Snapshot())
-                if (record.State == InventoryDecision.RolledBack) RegisterCleanup(record.Source);
+                if (record.State == InventoryDecision.Aborted) RegisterCleanup(record.Source);
                 else if (record.State == InventoryDecision.Committed && store.ReceiptConfirmed(record.Source))
                 {
                     RegisterCleanup(record.Source);
@@ -664,7 +757,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
                     if (committedAtOpen.Contains(record.Id) && !durableReceipts.Contains(record.Id))
                         (settled ??= new List<string>()).Add(record.Id);
                 }
-                else if (record.State == InventoryDecision.Claimed || record.State == InventoryDecision.Committed)
+                else if (record.State == InventoryDecision.Decided || record.State == InventoryDecision.Committed)
                 {
                     // Chests owned elsewhere are claimed only while the player is neither dead nor
                     // teleporting.
@@ -673,8 +766,20 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
                     // The hold is renewed before each commit attempt; a commit that does not
                     // complete leaves the record for the next sweep.
                     store.Hold(record.Source, true, 10);
-                    if (participant.Commit(record.Id) == InventoryDecision.Committed) { ReleaseSettled(record.Source); committedAtOpen.Remove(record.Id); }
+                    var state = participant.Commit(record.Id);
+                    if (state == InventoryDecision.Committed) { ReleaseSettled(record.Source); committedAtOpen.Remove(record.Id); }
                     else unresolved = true;
+                    if (salvageRecovery.Waiting(record.Id))
+                    {
+                        try
+                        {
+                            salvageRecovery.Pay(participant, record.Id, state);
+                        }
+                        catch (Exception ex)
+                        {
+                            Plugin.Log.LogWarning("Burrow chest salvage delivery: " + ex.GetType().Name);
+                        }
+                    }
                 }
             if (settled != null)
             {
@@ -735,7 +840,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
     private bool ArchivedSource(string source)
     {
         return journal != null && journal.TryGetSettled(source, out _, out var state) &&
-            (state == InventoryDecision.Committed || state == InventoryDecision.RolledBack);
+            (state == InventoryDecision.Committed || state == InventoryDecision.Aborted);
     }
 
     private void OnHoldChanged(Container chest, bool present)
@@ -991,11 +1096,11 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
                 address = NativeChestIdentity.Address(chest.m_nview.GetZDO());
             Id = "chest:" + address; Inventory = chest.GetInventory(); Distance = Vector3.Distance(player.transform.position, chest.transform.position);
         }
-        public StackSnapshot Snapshot()
+        public SourceSnapshot Snapshot()
         {
             // Other clients may change the same stored chest, so the observable
             // item contents are part of revalidation.
-            return new StackSnapshot(Id, ZNet.GetUID().ToString(CultureInfo.InvariantCulture), Player, Distance, true,
+            return new SourceSnapshot(Id, ZNet.GetUID().ToString(CultureInfo.InvariantCulture), Player, Distance, true,
                 Inventory.GetAllItems().Where(i => i.m_stack > 0 && i.m_dropPrefab && !(i.m_worldLevel < Game.m_worldLevel)).Select(i =>
                     new ItemStackSnapshot(Id + ":" + (i.m_gridPos.y * Inventory.GetWidth() + i.m_gridPos.x), i.m_dropPrefab.name, i.m_stack, Revision(i), i.m_gridPos.y * Inventory.GetWidth() + i.m_gridPos.x)).ToArray());
         }
@@ -1012,14 +1117,14 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
     }
     public bool IsLocked(Inventory inventory) => heldInventories.Contains(inventory);
     /// <summary>
-    /// Rebuilt from scratch from claimed, prepared and unconfirmed committed records, the same rule
+    /// Rebuilt from scratch from decided, prepared and unconfirmed committed records, the same rule
     /// HasBlockedStock uses.
     /// </summary>
     private void RefreshLocks()
     {
         heldInventories.Clear();
         if (journal == null || store == null) return;
-        foreach (var record in journal.Snapshot().Where(r => r.State == InventoryDecision.Claimed || r.State == InventoryDecision.Prepared || (r.State == InventoryDecision.Committed && !store.ReceiptConfirmed(r.Source))))
+        foreach (var record in journal.Snapshot().Where(r => r.State == InventoryDecision.Decided || r.State == InventoryDecision.Prepared || (r.State == InventoryDecision.Committed && !store.ReceiptConfirmed(r.Source))))
             foreach (var inventory in store.Inventories(record.Source))
                 if (inventory != null) heldInventories.Add(inventory);
     }
@@ -1039,7 +1144,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
             // bounded receipt list records this payment.
             committedAtOpen.Remove(id);
         }
-        else if (state == InventoryDecision.RolledBack)
+        else if (state == InventoryDecision.Aborted)
             ReleaseSettled(record.Source);
         RefreshLocks();
         return id + ": " + state + " " + store.BindingFailure;
@@ -1047,6 +1152,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
 
     private void Close()
     {
+        salvageRecovery.Clear();
         foreach (var pending in cleanupEntries.Values)
             pending.Archives?.Dispose();
         // recorded is cleared too, so not-queued answers stop reporting ids from the previous
