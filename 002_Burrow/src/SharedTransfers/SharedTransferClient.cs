@@ -235,7 +235,7 @@ namespace Burrow.SharedTransfers {
             // without its own callbacks being overwritten.
             var grantedCallback = granted; var refusedCallback = refused; callbackRoot = ""; granted = null; refused = null; held = ledger.Incomplete.Count > 0;
             var reply = ledger.Outcome(intent);
-            try { if (reply.Disposition == TransferDisposition.Granted) { if (grantedCallback != null) grantedCallback(new ZPackage(reply.Payload)); } else Refuse(refusedCallback, reply.Reason); }
+            try { if (reply.Disposition == TransferDisposition.Applied) { if (grantedCallback != null) grantedCallback(new ZPackage(reply.Payload)); } else Refuse(refusedCallback, reply.Reason); }
             catch (Exception error) { Warn(error); }
         }
         static void Refuse(Action<string> callback, string reason) { Messages.Center(reason == "chestfull" ? "$burrow_shared_chestfull" : "$burrow_shared_denied"); if (callback != null) callback(reason); }

@@ -56,7 +56,7 @@ internal sealed class SharedTransferOwner : IDisposable {
         TransferRequest r = plan.Request;
         plan.Reply = new TransferReceipt {
             Root = r.Root, Actor = r.Actor, World = r.World, Chest = r.Chest, Kind = r.Kind,
-            Disposition = ok ? TransferDisposition.Success : TransferDisposition.Denied,
+            Disposition = ok ? TransferDisposition.Applied : TransferDisposition.Denied,
             Reason = reason ?? "", Payload = payload?.GetArray() ?? Array.Empty<byte>()
         };
     }
@@ -129,14 +129,14 @@ internal sealed class SharedTransferOwner : IDisposable {
                 OwnerDecisionCodec.MetadataValue stored = OwnerDecisionCodec.ReadMetadata(exact.Metadata);
                 if (!OwnerDecisionCodec.SameRequest(stored.Request, request))
                     return OperationExecution<TransferReceipt>.Success(TransferReceipt.Denied(request, "conflict"));
-                if (exact.State is InventoryDecision.Prepared or InventoryDecision.Transferred) {
+                if (exact.State is InventoryDecision.Decided or InventoryDecision.Committed) {
                     context.MarkDecisionMade();
                     InventoryDecision recovery = participant!.Commit(exact.Id);
                     Release(exact, recovery);
                     RefreshLocks();
                     // Only a completed transfer returns the stored receipt; anything still pending
                     // reports recovery so the client asks again.
-                    return OperationExecution<TransferReceipt>.Success(recovery == InventoryDecision.Transferred
+                    return OperationExecution<TransferReceipt>.Success(recovery == InventoryDecision.Committed
                         ? stored.Receipt : Recovery(request));
                 }
                 return OperationExecution<TransferReceipt>.Success(TransferReceipt.Denied(request, "aborted"));
@@ -201,9 +201,9 @@ internal sealed class SharedTransferOwner : IDisposable {
             string fingerprint = OwnerDecisionCodec.Fingerprint(request);
             using System.IDisposable preflight = store!.Preflight(chest, source, fingerprint, entry);
             native!.Bind(source, beforePackage, afterPackage);
-            // The timeout is 10; any state other than Incoming means the journal did not admit a
+            // The timeout is 10; any state other than Prepared means the journal did not admit a
             // fresh decision, so nothing is changed and the request is busy.
-            if (participant!.Prepare(source, source, fingerprint, beforePackage, afterPackage, metadata, 10) != InventoryDecision.Incoming)
+            if (participant!.Prepare(source, source, fingerprint, beforePackage, afterPackage, metadata, 10) != InventoryDecision.Prepared)
                 return OperationExecution<TransferReceipt>.Success(TransferReceipt.Denied(request, "busy"));
             native.Hold(source, false, 10);
             RefreshLocks();
@@ -211,13 +211,13 @@ internal sealed class SharedTransferOwner : IDisposable {
             InventoryDecisionRecord committed = journal.Find(source)!;
             // The decision counts as made once the journal holds it, even if the commit did not
             // finish this call.
-            if (committed.State is InventoryDecision.Prepared or InventoryDecision.Transferred)
+            if (committed.State is InventoryDecision.Decided or InventoryDecision.Committed)
                 context.MarkDecisionMade();
             Release(committed, state);
             RefreshLocks();
             TransferReceipt result = state switch {
                 InventoryDecision.Aborted => TransferReceipt.Denied(request, "aborted"),
-                InventoryDecision.Transferred => receipt,
+                InventoryDecision.Committed => receipt,
                 _ => Recovery(request)
             };
             return OperationExecution<TransferReceipt>.Success(result);
@@ -387,15 +387,15 @@ internal sealed class SharedTransferOwner : IDisposable {
                     if (!journal.CanAdmit) throw new InvalidOperationException("Owner receipt capacity.");
                     native!.Bind(source, entry.Before, entry.After);
                     // Imported entries are prepared with a 10 second deadline and moved to
-                    // Prepared at once, so recovery commits them rather than letting them expire.
+                    // Decided at once, so recovery commits them rather than letting them expire.
                     record = journal.Prepare(source, source, fingerprint, Time.realtimeSinceStartupAsDouble + 10,
                         entry.Before, entry.After, entry.Metadata);
-                    journal.Transition(record, InventoryDecision.Prepared);
+                    journal.Transition(record, InventoryDecision.Decided);
                 } else if (record.Source != source || record.Fingerprint != fingerprint
                     || !record.Metadata.SequenceEqual(entry.Metadata) || !record.Before.SequenceEqual(entry.Before)
                     || !record.After.SequenceEqual(entry.After) || record.State == InventoryDecision.Aborted)
                     throw new InvalidDataException("Local migration conflict.");
-                if (record.State == InventoryDecision.Incoming) journal.Transition(record, InventoryDecision.Prepared);
+                if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Decided);
             }
             blocked.Remove(chest);
             importedRevisions[chest] = revision;
@@ -411,7 +411,7 @@ internal sealed class SharedTransferOwner : IDisposable {
     void Release(InventoryDecisionRecord record, InventoryDecision state) {
         // Aborted or transferred decisions free the inventories; anything else keeps them held
         // until recovery settles it.
-        if (state is InventoryDecision.Aborted or InventoryDecision.Transferred) native!.Release(record.Source);
+        if (state is InventoryDecision.Aborted or InventoryDecision.Committed) native!.Release(record.Source);
         else native!.Hold(record.Source, true, 10);
     }
 
@@ -421,9 +421,9 @@ internal sealed class SharedTransferOwner : IDisposable {
     void RefreshLocks() {
         held.Clear();
         if (journal is null || native is null) return;
-        foreach (InventoryDecisionRecord record in journal.Snapshot().Where(r => r.State == InventoryDecision.Prepared
-            || r.State == InventoryDecision.Incoming
-            || (r.State == InventoryDecision.Transferred && !native.ReceiptConfirmed(r.Source)))) {
+        foreach (InventoryDecisionRecord record in journal.Snapshot().Where(r => r.State == InventoryDecision.Decided
+            || r.State == InventoryDecision.Prepared
+            || (r.State == InventoryDecision.Committed && !native.ReceiptConfirmed(r.Source)))) {
             foreach (Inventory? inventory in native.Inventories(record.Source)) if (inventory is not null) held.Add(inventory);
         }
         foreach (Container chest in blocked) if (chest && chest.GetInventory() is not null) held.Add(chest.GetInventory()!);
@@ -456,8 +456,8 @@ internal sealed class SharedTransferOwner : IDisposable {
             participant!.Expire();
             foreach (InventoryDecisionRecord record in journal!.Snapshot()) {
                 if (record.State == InventoryDecision.Aborted) native!.Release(record.Source);
-                else if (record.State == InventoryDecision.Prepared
-                    || (record.State == InventoryDecision.Transferred && !native!.ReceiptConfirmed(record.Source))) {
+                else if (record.State == InventoryDecision.Decided
+                    || (record.State == InventoryDecision.Committed && !native!.ReceiptConfirmed(record.Source))) {
                     native!.Hold(record.Source, true, 10);
                     Release(record, participant.Commit(record.Id));
                 }

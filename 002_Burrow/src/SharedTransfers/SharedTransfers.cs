@@ -8,6 +8,7 @@ using BepInEx;
 using Burrow.Resources;
 using ZalraRia.Burrow;
 using ZalraRia.Cyribex.Crucible;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace Burrow.SharedTransfers;
 
@@ -43,10 +44,10 @@ internal sealed class SharedTransferService : IDisposable
     internal readonly SharedTransferClient Client = new();
     internal SharedTransferService(ProductRegistration registration)
     {
-        command = Plugin.Services.PeerCommands.Register<OwnerCommand, TransferReceipt>(
+        command = CruciblePlugin.Services.PeerCommands.Register<OwnerCommand, TransferReceipt>(
             registration, new OperationDescriptor("cyribex.burrow.transfer.owner", TransferWire.Version),
             new OwnerTransferCodec(), (context, request) => Owner.Handle(context, request));
-        operation = Plugin.Services.Operations.Register<TransferRequest, TransferReceipt>(
+        operation = CruciblePlugin.Services.Operations.Register<TransferRequest, TransferReceipt>(
             registration, new OperationDescriptor("cyribex.burrow.transfer", TransferWire.Version),
             new TransferCodec(), Handle);
     }
@@ -109,12 +110,12 @@ internal sealed class SharedTransferService : IDisposable
             }
             catch { return OperationExecution<TransferReceipt>.RecoveryRequired(); }
         }
-        ZDO? zdo = NativeChestIdentity.Find(request.Chest, existing.State != InventoryDecision.Prepare, true);
+        ZDO? zdo = NativeChestIdentity.Find(request.Chest, existing.State != InventoryDecision.Prepared, true);
         if (zdo == null || zdo.GetOwner() == 0)
         {
             // After the intent has left Prepare, the owner may already have acted, so a missing or
             // unowned chest cannot be turned into a denial.
-            if (existing.State != InventoryDecision.Prepare) return OperationExecution<TransferReceipt>.RecoveryRequired();
+            if (existing.State != InventoryDecision.Prepared) return OperationExecution<TransferReceipt>.RecoveryRequired();
             // While still in Prepare, nothing has been sent, so a missing chest is settled durably
             // as a denial.
             return SaveReceipt(key, request, TransferReceipt.Denied(request, "denied"));
@@ -123,7 +124,7 @@ internal sealed class SharedTransferService : IDisposable
         {
             // The intent is committed before any command is sent. A restart therefore sees that
             // the owner may have been asked and will not deny the transfer.
-            if (existing.State == InventoryDecision.Prepare) intents.Transition(existing, InventoryDecision.Commit);
+            if (existing.State == InventoryDecision.Prepared) intents.Transition(existing, InventoryDecision.Decided);
             context.MarkDecisionMade();
         }
         catch { return OperationExecution<TransferReceipt>.RecoveryRequired(); }
@@ -137,7 +138,7 @@ internal sealed class SharedTransferService : IDisposable
             // execution attempt; a restarted attempt is a new execution identity.
             string request2Id = TransferWire.Hash(request.Root + "|" + context.Session.SessionId +
                 "|" + sender + "|" + owner + "|" + context.Identity.RequestId);
-            task = Plugin.PeerCommandClient.SendAsync<OwnerCommand, TransferReceipt>(owner,
+            task = CruciblePlugin.PeerCommandClient.SendAsync<OwnerCommand, TransferReceipt>(owner,
                 "cyribex.burrow.transfer.owner", request2Id,
                 new OwnerCommand { Request = request, SenderPeer = sender }, System.Threading.CancellationToken.None);
             pending[key] = task;
@@ -174,15 +175,15 @@ internal sealed class SharedTransferService : IDisposable
                 // Receipts go straight from Prepare to Settled; they are immutable facts, with the
                 // encoded receipt kept as the Before image.
                 outcome = receipts.Prepare(key, key, TransferWire.Hash(encoded), 0, encoded, encoded, null);
-                receipts.Transition(outcome, InventoryDecision.Commit);
-                receipts.Transition(outcome, InventoryDecision.Settled);
+                receipts.Transition(outcome, InventoryDecision.Decided);
+                receipts.Transition(outcome, InventoryDecision.Committed);
             }
             else if (!outcome.Before.AsSpan().SequenceEqual(encoded)) return OperationExecution<TransferReceipt>.RecoveryRequired();
             InventoryDecisionRecord intent = intents!.Find(key)!;
             // An intent still in Prepare was never sent to the owner, so it is aborted. A
             // committed one is settled by its receipt.
-            if (intent.State == InventoryDecision.Prepare) intents.Transition(intent, InventoryDecision.Abort);
-            else if (intent.State == InventoryDecision.Commit) intents.Transition(intent, InventoryDecision.Settled);
+            if (intent.State == InventoryDecision.Prepared) intents.Transition(intent, InventoryDecision.Aborted);
+            else if (intent.State == InventoryDecision.Decided) intents.Transition(intent, InventoryDecision.Committed);
             return OperationExecution<TransferReceipt>.Success(receipt);
         }
         catch { return OperationExecution<TransferReceipt>.RecoveryRequired(); }
@@ -195,7 +196,7 @@ internal sealed class SharedTransferService : IDisposable
         Client.Tick();
         // The journals are released when this peer stops being authority or the session moves to
         // another world. The next request reopens them for its own world.
-        if (intents != null && (!Plugin.Session.IsAuthority || Plugin.Session.WorldId != world)) Close();
+        if (intents != null && (!CruciblePlugin.Session.IsAuthority || CruciblePlugin.Session.WorldId != world)) Close();
     }
     void Close()
     {
@@ -255,16 +256,16 @@ internal sealed class TransferClientLedger : IDisposable
             // restart are promoted to Commit and applied.
             foreach (InventoryDecisionJournal critical in new[] { debits, settlements })
                 foreach (InventoryDecisionRecord record in critical.Snapshot())
-                    if (record.State == InventoryDecision.Prepare) critical.Transition(record, InventoryDecision.Commit);
-            all = intents.Snapshot().Select(record => new TransferClientIntent(record)).ToArray().AsReadOnly();
+                    if (record.State == InventoryDecision.Prepared) critical.Transition(record, InventoryDecision.Decided);
+            all = Array.AsReadOnly(intents.Snapshot().Select(record => new TransferClientIntent(record)).ToArray());
             foreach (TransferClientIntent intent in All)
             {
                 // A requester intent is never aborted by this ledger, so an aborted one means the
                 // files disagree. Loading fails rather than guessing.
-                if (intent.Record.State == InventoryDecision.Abort) throw new InvalidDataException("Requester intent was aborted.");
+                if (intent.Record.State == InventoryDecision.Aborted) throw new InvalidDataException("Requester intent was aborted.");
                 // A settled intent is only reached through CommitSettlement, so its settlement
                 // record must exist.
-                if (intent.Record.State == InventoryDecision.Settled && Settlement(intent) == null)
+                if (intent.Record.State == InventoryDecision.Committed && Settlement(intent) == null)
                     throw new InvalidDataException("Requester settlement missing.");
             }
         }
@@ -279,7 +280,7 @@ internal sealed class TransferClientLedger : IDisposable
             for (int i = 0; i < all.Count; i++)
             {
                 TransferClientIntent intent = all[i];
-                if (intent.Record.State != InventoryDecision.Settled) (open ??= new()).Add(intent);
+                if (intent.Record.State != InventoryDecision.Committed) (open ??= new()).Add(intent);
             }
             return open?.AsReadOnly() ?? (IReadOnlyList<TransferClientIntent>)Array.Empty<TransferClientIntent>();
         }
@@ -323,10 +324,10 @@ internal sealed class TransferClientLedger : IDisposable
         // makes it idempotent.
         if (existing != null) return existing.Metadata.AsSpan().SequenceEqual(encoded);
         // A different already-settled result would split requester/authority truth.
-        if (intent.Record.State == InventoryDecision.Settled) return false;
+        if (intent.Record.State == InventoryDecision.Committed) return false;
         InventoryDecisionRecord outcome = outcomes.Prepare(intent.Root, intent.Root, TransferWire.Hash(encoded), 0,
             Array.Empty<byte>(), Array.Empty<byte>(), encoded);
-        outcomes.Transition(outcome, InventoryDecision.Commit);
+        outcomes.Transition(outcome, InventoryDecision.Decided);
         return true;
     }
     internal InventoryDecisionRecord? Settlement(TransferClientIntent intent) => settlements.Find(intent.Root);
@@ -336,7 +337,7 @@ internal sealed class TransferClientLedger : IDisposable
         if (Settlement(intent) != null) throw new InvalidOperationException("Settlement image is already immutable.");
         InventoryDecisionRecord record = settlements.Prepare(intent.Root, "shared.settle." + intent.Root,
             TransferWire.Hash(TransferWire.Encode(receipt)), 0, before, after, null);
-        settlements.Transition(record, InventoryDecision.Commit);
+        settlements.Transition(record, InventoryDecision.Decided);
     }
     internal InventoryDecision CommitDebit(TransferClientIntent intent, Func<InventoryDecisionJournal, IInventoryImageStore> storeFactory)
     {
@@ -345,7 +346,7 @@ internal sealed class TransferClientLedger : IDisposable
         {
             record = debits.Prepare(intent.Root, "shared.debit." + intent.Root,
                 intent.Record.Fingerprint, 0, intent.Record.Before, intent.Record.After, null);
-            debits.Transition(record, InventoryDecision.Commit);
+            debits.Transition(record, InventoryDecision.Decided);
         }
         return Commit(debits, record, storeFactory);
     }
@@ -354,17 +355,17 @@ internal sealed class TransferClientLedger : IDisposable
         // Called for its checks: it throws if no usable outcome is stored.
         Outcome(intent);
         InventoryDecisionRecord? record = Settlement(intent);
-        if (record == null) return InventoryDecision.Recovery;
+        if (record == null) return InventoryDecision.RecoveryRequired;
         InventoryDecision decision = Commit(settlements, record, storeFactory);
         // The outcome and the intent are settled only after the settlement itself is settled, so a
         // crash in between is repeated on the next pass.
-        if (decision == InventoryDecision.Settled)
+        if (decision == InventoryDecision.Committed)
         {
             InventoryDecisionRecord outcome = outcomes.Find(intent.Root) ?? throw new InvalidDataException("Requester outcome missing.");
-            if (outcome.State == InventoryDecision.Prepare) outcomes.Transition(outcome, InventoryDecision.Commit);
-            outcomes.Transition(outcome, InventoryDecision.Settled);
-            if (intent.Record.State == InventoryDecision.Prepare) intents.Transition(intent.Record, InventoryDecision.Commit);
-            intents.Transition(intent.Record, InventoryDecision.Settled);
+            if (outcome.State == InventoryDecision.Prepared) outcomes.Transition(outcome, InventoryDecision.Decided);
+            outcomes.Transition(outcome, InventoryDecision.Committed);
+            if (intent.Record.State == InventoryDecision.Prepared) intents.Transition(intent.Record, InventoryDecision.Decided);
+            intents.Transition(intent.Record, InventoryDecision.Committed);
         }
         return decision;
     }
@@ -381,26 +382,26 @@ internal sealed class TransferClientLedger : IDisposable
                 return CommitSettlement(intent, storeFactory);
         }
         InventoryDecision debit = CommitDebit(intent, storeFactory);
-        if (debit == InventoryDecision.Settled)
-            return settlement != null ? CommitSettlement(intent, storeFactory) : InventoryDecision.Prepare;
+        if (debit == InventoryDecision.Committed)
+            return settlement != null ? CommitSettlement(intent, storeFactory) : InventoryDecision.Prepared;
         return debit;
     }
     internal bool FinalReceiptConfirmed(TransferClientIntent intent, Func<InventoryDecisionJournal, IInventoryImageStore> storeFactory)
     {
         InventoryDecisionRecord? settlement = Settlement(intent);
-        return settlement != null && settlement.State == InventoryDecision.Settled &&
+        return settlement != null && settlement.State == InventoryDecision.Committed &&
             storeFactory(settlements) is IInventoryCheckpointStore store && store.ReceiptConfirmed(settlement.Source);
     }
     static InventoryDecision Commit(InventoryDecisionJournal journal, InventoryDecisionRecord record,
         Func<InventoryDecisionJournal, IInventoryImageStore> storeFactory)
     {
-        if (record.State == InventoryDecision.Prepare) journal.Transition(record, InventoryDecision.Commit);
+        if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Decided);
         IInventoryImageStore store = storeFactory(journal);
         InventoryDecision decision = new DurableInventoryParticipant(journal, store, () => 0).Commit(record.Id);
         // A durable escrow checkpoint is not evidence that live container
         // composition has changed. Exact native state is part of the decision.
-        if (decision == InventoryDecision.Settled && store is IInventoryCheckpointStore c && !c.ReceiptConfirmed(record.Source))
-            return InventoryDecision.Recovery;
+        if (decision == InventoryDecision.Committed && store is IInventoryCheckpointStore c && !c.ReceiptConfirmed(record.Source))
+            return InventoryDecision.RecoveryRequired;
         return decision;
     }
     /// <summary>

@@ -7,6 +7,9 @@ using Burrow.Resources;
 using ZalraRia.Cyribex.Crucible;
 
 namespace Burrow.SharedTransfers;
+using Version = System.Version;
+
+internal enum TransferDisposition { Applied, Denied, Recovery }
 
 /// <summary>Bounded binary packets for transfer requests, receipts and owner commands.</summary>
 internal static class TransferWire
@@ -40,9 +43,9 @@ internal static class TransferWire
     {
         if (r.ReadInt32() != 1) throw new InvalidDataException("Transfer receipt version.");
         var value = new TransferReceipt { Root = Text(r), Actor = Text(r), World = r.ReadInt64(), Chest = Text(r), Kind = Text(r), Disposition = (TransferDisposition)r.ReadInt32(), Reason = Text(r, true), Payload = Blob(r) };
-        // A zero World is rejected. A disposition number outside Committed through Destroyed is
+        // A zero World is rejected. A disposition number outside Applied through Recovery is
         // rejected rather than cast into an undefined enum value.
-        if (value.World == 0 || value.Disposition < TransferDisposition.Committed || value.Disposition > TransferDisposition.Destroyed) throw new InvalidDataException("Transfer receipt identity.");
+        if (value.World == 0 || value.Disposition < TransferDisposition.Applied || value.Disposition > TransferDisposition.Recovery) throw new InvalidDataException("Transfer receipt identity.");
         return value;
     });
     /// <summary>
