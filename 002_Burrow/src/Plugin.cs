@@ -195,6 +195,8 @@ public sealed class Plugin : BaseUnityPlugin
         NativeInventoryGuards.DrainDeaths();
         NativeInventoryGuards.DrainRemovals();
         PackPanelKeys.Tick(Time.unscaledTime);
+        ReachModule.Tick();
+        StowModule.Tick();
         Guard.Run("chest preview", ChestPreview.Tick);
     }
 
