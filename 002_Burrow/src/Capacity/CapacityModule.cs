@@ -20,6 +20,7 @@ public static partial class CapacityModule
     {
         CapacitySettings.Enabled = synced.Bind(CapacitySettings.Section, "Enabled", true,
             "Containers take the sizes of the container-size file. Off: every container has its vanilla size.", true);
+        OpenSizes();
         // A live change resizes the containers already in the scene.
         CapacitySettings.Enabled.SettingChanged += Guard.Wrap("container sizes", (object _, EventArgs _) => ContainerSizes.ApplyAll());
         Language.Add("burrow_more", "more");
