@@ -7,7 +7,7 @@ namespace ZalraRia.Burrow
         public static string OldestAccepted(string version)
         {
             // Throws on null or text that cannot be parsed. For example, "1.4.7" gives "1.4.0".
-            Version parsed = new Version(version);
+            System.Version parsed = new System.Version(version);
             return parsed.Major + "." + parsed.Minor + ".0";
         }
     }

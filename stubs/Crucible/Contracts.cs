@@ -73,6 +73,7 @@ namespace ZalraRia.Cyribex.Contracts
     public struct InventoryLayout
     {
         public bool LaysOut;
+        public int Columns, Rows;
     }
 
     public static class InventoryLayoutContract
@@ -81,7 +82,7 @@ namespace ZalraRia.Cyribex.Contracts
         public static bool TryRead(Func<Tuple<bool, int, int, int>> source, out InventoryLayout layout)
         {
             Tuple<bool, int, int, int> value = source?.Invoke();
-            layout = new InventoryLayout { LaysOut = value != null && value.Item1 };
+            layout = value == null ? default : new InventoryLayout { LaysOut = value.Item1, Columns = value.Item2, Rows = value.Item3 };
             return value != null;
         }
     }
