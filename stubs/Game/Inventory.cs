@@ -98,10 +98,10 @@ public class ItemDrop : MonoBehaviour
 
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
 
-        /// <summary>Writes everything but the prefab name, which the caller writes before.</summary>
+        /// <summary>Writes everything but the prefab name, which the caller writes before; durability cut to hundredths.</summary>
         public void Save(ZPackage pkg)
         {
-            pkg.Write(m_stack); pkg.Write(m_durability); pkg.Write(m_gridPos); pkg.Write(m_equipped);
+            pkg.Write(m_stack); pkg.Write((float)Math.Floor(m_durability * 100f) / 100f); pkg.Write(m_gridPos); pkg.Write(m_equipped);
             pkg.Write(m_quality); pkg.Write(m_variant); pkg.Write(m_crafterID); pkg.Write(m_crafterName);
             pkg.Write(m_customData.Count);
             foreach (var pair in m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }

@@ -20,7 +20,7 @@ public static class PlacedContainerPatch
             !ReachSettings.Enabled.Value || !ReachSettings.ShowLinks.Value ||
             ReachRules.PlayerOff)
             return;
-        if (piece.GetComponentInChildren<Container>() == null)
+        if (piece.GetComponentInChildren<Container>(true) == null)
             return;
 
         var container = Nearest(pos);
