@@ -1,7 +1,7 @@
 // Stand-in for the maker's Crucible framework (ZalraRia.Cyribex.Crucible): the framework plug-in with its
-// services (product registration, capability registry, step-aside reports) and the session. One peer:
-// it is the authority. The host calls Plugin.Start() (ready, fresh services and session) and may set the
-// Session's properties; Plugin.Reset() makes it not ready.
+// services (product registration, capability registry, step-aside reports) and the session. A peer is the
+// authority until it joins a server (Net.cs). The host calls Plugin.Start() (ready, fresh services and
+// session) and may set the Session's properties; Plugin.Reset() makes it not ready.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,6 +29,8 @@ namespace ZalraRia.Cyribex.Crucible
             PeerCommandClient = new PeerCommandClient();
             // Pending operations are polled each frame by this object's Update.
             runner = new UnityEngine.GameObject("Crucible", typeof(OperationPump));
+            ZNet.PeerConnected = PeerLink.Connected;
+            ZNet.PeerLeft = PeerLink.Left;
             IsReady = true;
         }
 

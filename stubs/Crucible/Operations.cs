@@ -1,7 +1,7 @@
 // Stand-in for the Crucible framework's operation and peer-command layer (ZalraRia.Cyribex.Crucible).
-// One peer: a request goes through its codec to the handler registered for its id (this peer is the
-// authority, and the only peer a command reaches), and the reply back through the codec. A Pending
-// execution is polled once a frame until it settles; the caller's Task completes then.
+// On the authority a request goes through its codec to the handler registered for its id, and the reply
+// back through the codec; a client's requests, and commands for another peer, go over the link (Net.cs).
+// A Pending execution is polled once a frame until it settles; the caller's Task completes then.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -89,13 +89,29 @@ namespace ZalraRia.Cyribex.Crucible
     public sealed class OperationTable<TContext>
     {
         readonly Dictionary<string, object> handlers = new Dictionary<string, object>(StringComparer.Ordinal);
+        readonly Dictionary<string, Action<TContext, byte[], Action<int, byte[]>>> remote = new Dictionary<string, Action<TContext, byte[], Action<int, byte[]>>>();
 
         public IDisposable Register<TReq, TRep>(ProductRegistration owner, OperationDescriptor descriptor,
             IOperationCodec<TReq, TRep> codec, Func<TContext, TReq, OperationExecution<TRep>> handler)
         {
             var entry = (codec, handler);
             handlers.Add(descriptor.Id, entry);
-            return new Undo(() => { if (handlers.TryGetValue(descriptor.Id, out object e) && e.Equals(entry)) handlers.Remove(descriptor.Id); });
+            // Another peer's call: its encoded request in, the state (-1: the handler failed) and encoded reply out.
+            remote[descriptor.Id] = (context, bytes, done) => Call<TReq, TRep>(descriptor.Id, codec.DecodeRequest(bytes), context, CancellationToken.None)
+                .ContinueWith(t => done(t.Status == TaskStatus.RanToCompletion ? (int)t.Result.State : -1,
+                    t.Status == TaskStatus.RanToCompletion && t.Result.State == OperationState.Completed ? codec.EncodeReply(t.Result.Reply) : null),
+                    TaskContinuationOptions.ExecuteSynchronously);
+            return new Undo(() => { if (handlers.TryGetValue(descriptor.Id, out object e) && e.Equals(entry)) { handlers.Remove(descriptor.Id); remote.Remove(descriptor.Id); } });
+        }
+
+        internal IOperationCodec<TReq, TRep> Codec<TReq, TRep>(string id) => handlers.TryGetValue(id, out object found) &&
+            found is ValueTuple<IOperationCodec<TReq, TRep>, Func<TContext, TReq, OperationExecution<TRep>>> entry ? entry.Item1 : null;
+
+        internal bool Run(string id, TContext context, byte[] request, Action<int, byte[]> done)
+        {
+            if (!remote.TryGetValue(id, out var run)) return false;
+            run(context, request, done);
+            return true;
         }
 
         internal Task<OperationResult<TRep>> Call<TReq, TRep>(string id, TReq request, TContext context, CancellationToken cancellation)
@@ -148,24 +164,29 @@ namespace ZalraRia.Cyribex.Crucible
         internal static string Actor => Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID().ToString(CultureInfo.InvariantCulture) : "";
     }
 
-    /// <summary>Sends an operation to the authority: this peer, as the local player.</summary>
+    /// <summary>Sends an operation to the authority (this peer, or the server a client joined), as the local player.</summary>
     public sealed class RequestClient
     {
         public Task<OperationResult<TRep>> InvokeAsync<TReq, TRep>(string operationId, TReq request, CancellationToken cancellation)
         {
             var session = Plugin.Session;
+            if (!session.IsAuthority)
+                return PeerLink.Send<AuthorityContext, TReq, TRep>(session.AuthorityReady ? PeerLink.Find(null) : null, Plugin.Services.Operations,
+                    false, operationId, LocalPeer.Actor, Guid.NewGuid().ToString("N"), request, cancellation);
             var context = new AuthorityContext(LocalPeer.Actor, session, true, LocalPeer.Uid,
                 new OperationIdentity(Guid.NewGuid().ToString("N"), session.WorldId));
             return Plugin.Services.Operations.Call<TReq, TRep>(operationId, request, context, cancellation);
         }
     }
 
-    /// <summary>Sends a command to a peer by its uid; only this peer is reachable, others give Unavailable.</summary>
+    /// <summary>Sends a command to a peer by its uid: this one or a connected one; others give Unavailable.</summary>
     public sealed class PeerCommandClient
     {
         public Task<OperationResult<TRep>> SendAsync<TReq, TRep>(string targetPeerUid, string commandId, string requestId, TReq request, CancellationToken cancellation)
         {
-            if (targetPeerUid != LocalPeer.Uid) return Task.FromResult(new OperationResult<TRep>(OperationState.Unavailable, default));
+            if (targetPeerUid != LocalPeer.Uid)
+                return PeerLink.Send<PeerCommandContext, TReq, TRep>(PeerLink.Find(targetPeerUid), Plugin.Services.PeerCommands,
+                    true, commandId, "", requestId, request, cancellation);
             var session = Plugin.Session;
             var context = new PeerCommandContext(true, true, session, new OperationIdentity(requestId, session.WorldId));
             return Plugin.Services.PeerCommands.Call<TReq, TRep>(commandId, request, context, cancellation);

@@ -1,4 +1,4 @@
-// Stand-in for the game's network layer (global namespace, as in the game), kept in one process:
+// Stand-in for the game's network layer (global namespace, as in the game; the link between peers is in Net.cs):
 // ZPackage byte packets, ZDO object records with owner and revisions, the ZDOMan store, ZNetView
 // (the record behind a scene object), ZNet (this peer's id, the world, peers) and ZNetScene (prefabs).
 using System;
@@ -103,7 +103,7 @@ public static class ZDOVars
 /// The saved record of one networked object: values by hashed key (a string key hashes to the same
 /// int), an owner peer, and revisions that count data and owner changes.
 /// </summary>
-public class ZDO
+public partial class ZDO
 {
     private readonly Dictionary<int, object> values = new Dictionary<int, object>();
     private long owner;
@@ -184,6 +184,21 @@ public class ZDOMan
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+    /// <summary>The world's save: every ZDO. Load adds them back, as the game loads a world.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_objectsByID.Count);
+        foreach (ZDO zdo in m_objectsByID.Values) zdo.Write(pkg);
+    }
+    public void Load(ZPackage pkg)
+    {
+        for (int i = pkg.ReadInt(); i > 0; i--)
+        {
+            ZDO zdo = ZDO.Read(pkg);
+            m_objectsByID[zdo.m_uid] = zdo;
+            if (zdo.m_uid.UserID == m_sessionID) nextId = Math.Max(nextId, zdo.m_uid.ID);
+        }
+    }
     public void DestroyZDO(ZDO zdo)
     {
         m_objectsByID.Remove(zdo.m_uid);
@@ -226,13 +241,13 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public class ZRpc
+public partial class ZRpc
 {
     public bool m_connected = true;
     public bool IsConnected() => m_connected;
 }
 
-public class ZNetPeer
+public partial class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID;
@@ -247,7 +262,7 @@ public class World
 }
 
 /// <summary>This peer's network state: its id (the ZDOMan session), the world and the connected peers.</summary>
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public struct PlayerInfo
