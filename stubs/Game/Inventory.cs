@@ -98,14 +98,17 @@ public class ItemDrop : MonoBehaviour
 
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
 
-        /// <summary>Writes everything but the prefab name, which the caller writes before; durability cut to hundredths.</summary>
+        /// <summary>
+        /// Writes everything but the prefab name, which the caller writes before; durability cut to
+        /// hundredths. The picked-up flag marks an item new to its holder and is not saved.
+        /// </summary>
         public void Save(ZPackage pkg)
         {
             pkg.Write(m_stack); pkg.Write((float)Math.Floor(m_durability * 100f) / 100f); pkg.Write(m_gridPos); pkg.Write(m_equipped);
             pkg.Write(m_quality); pkg.Write(m_variant); pkg.Write(m_crafterID); pkg.Write(m_crafterName);
             pkg.Write(m_customData.Count);
             foreach (var pair in m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
-            pkg.Write(m_worldLevel); pkg.Write(m_pickedUp);
+            pkg.Write(m_worldLevel);
         }
 
         /// <summary>The item save format (Version.Item names its versions).</summary>
@@ -119,7 +122,7 @@ public class ItemDrop : MonoBehaviour
             item.m_crafterID = pkg.ReadLong(); item.m_crafterName = pkg.ReadString();
             item.m_customData = new Dictionary<string, string>();
             for (int i = pkg.ReadInt(); i > 0; i--) item.m_customData[pkg.ReadString()] = pkg.ReadString();
-            item.m_worldLevel = pkg.ReadInt(); item.m_pickedUp = pkg.ReadBool();
+            item.m_worldLevel = pkg.ReadInt();
         }
     }
 }
