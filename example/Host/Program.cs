@@ -41,16 +41,18 @@ static partial class Program
 
     static int Main(string[] args)
     {
-        if (args.Length != 1)
+        if (args.Length != 1 && (args.Length != 3 || args[1] is not ("--server" or "--join") || !int.TryParse(args[2], out port)))
         {
-            Console.Error.WriteLine("usage: Host <BepInEx root folder> < commands");
+            Console.Error.WriteLine("usage: Host <BepInEx root folder> [--server <port> | --join <port>] < commands");
             return 2;
         }
+        Joining = args.Length == 3 && args[1] == "--join";
         Paths.SetRoot(args[0]);
         Directory.CreateDirectory(Paths.ConfigPath);
         SynchronizationContext.SetSynchronizationContext(context);
-        new ZDOMan(1);
-        for (string line; (line = Console.ReadLine()) != null;)
+        new ZDOMan(Joining ? Random.Shared.NextInt64(2, long.MaxValue) : 1);
+        if (port != 0) new Thread(Read) { IsBackground = true }.Start();
+        for (string line; (line = Next()) != null;)
         {
             line = line.Trim();
             if (line.Length == 0) continue;
@@ -129,8 +131,15 @@ static partial class Program
                 break;
             case "craft": Craft(w[1]); break;
             case "stackall":
-                Console.WriteLine("stacks placed: " + Scene.Chest(w[1]).GetInventory().StackAll(Scene.Player.GetInventory(), true));
+                if (Scene.Chest(w[1]).m_nview.IsOwner())
+                    Console.WriteLine("stacks placed: " + Scene.Chest(w[1]).GetInventory().StackAll(Scene.Player.GetInventory(), true));
+                else Write(w);
                 break;
+            case "take": case "takeall": case "put": case "move": Write(w); break;
+            case "join": Connect(); break;
+            case "until": Console.WriteLine(Until(() => Scene.Find(w[1]), 10_000) ? w[1] + " is here" : "! no " + w[1]); break;
+            case "sleep": Until(() => false, int.Parse(w[1])); break;
+            case "mark": Scene.Chest(w[1]).m_nview.GetZDO().Set(w[2], true); break;
             case "key":
                 var keys = w[1].Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
                 foreach (var key in keys) Input.SetKey(key, true);
@@ -138,6 +147,10 @@ static partial class Program
                 foreach (var key in keys) Input.SetKey(key, false);
                 break;
             case "set": Set(Rest(line, 1)); break;
+            case "get":
+                var got = Entry(Rest(line, 1));
+                Console.WriteLine($"{got.Definition.Section}/{got.Definition.Key} = {got.GetSerializedValue()}");
+                break;
             case "edit": Edit(Rest(line, 1)); break;
             case "file": ShowFile(w[1]); break;
             case "lang":
@@ -181,6 +194,7 @@ static partial class Program
         Jotunn.Managers.PrefabManager.RaisePrefabsRegistered();
         Frame();
         loaded = true;
+        if (port != 0) Connect();
     }
 
     static void Quit()
@@ -216,6 +230,7 @@ static partial class Program
         gui.m_craftRecipe = Scene.Recipe(item);
         gui.DoCrafting(Scene.Player);
         Frame();
+        if (port != 0) Settle();
         Console.WriteLine(inventory.CountItems(Token(item)) > before ? "crafted " + item : "not crafted");
     }
 

@@ -14,6 +14,8 @@ namespace Host;
 static class Scene
 {
     public static Player Player;
+    /// <summary>The local player: Tester, or Guest on the peer that joins.</summary>
+    public static (long Id, string Name) Me => Program.Joining ? (8, "Guest") : (7, "Tester");
     public static readonly Dictionary<string, GameObject> Placed = new(StringComparer.OrdinalIgnoreCase);
     static Transform prefabs;
 
@@ -29,7 +31,7 @@ static class Scene
         new[] { "tool_cart", "Cart", "Karren" }, new[] { "piece_container_empty", "Empty", "Leer" },
         new[] { "msg_missingrequirement", "Missing requirements", "Fehlende Voraussetzungen" },
         new[] { "msg_cantopen", "You can't open this", "Das kannst du nicht öffnen" },
-        new[] { "msg_stackall", "Stacked", "Gestapelt" },
+        new[] { "msg_stackall", "Stacked", "Gestapelt" }, new[] { "msg_inuse", "Someone else is using this", "Jemand anderes benutzt das" },
     };
 
     public static void Build()
@@ -74,7 +76,7 @@ static class Scene
             Chest("piece_chest_private", "$piece_chestprivate", 3, 2, Container.PrivacySetting.Private, 6),
             Holder("Karve", typeof(Ship), "$ship_karve", 2, 2), Holder("Cart", typeof(Vagon), "$tool_cart", 6, 3),
             Prefab("smelter", typeof(ZNetView), typeof(Smelter)), Prefab("piece_workbench", typeof(ZNetView), typeof(CraftingStation)),
-            Extension("piece_workbench_ext1", 5f), Extension("forge_ext1", 6f),
+            Extension("piece_workbench_ext1", 5f), Extension("forge_ext1", 6f), Prefab("Player", typeof(ZNetView), typeof(Player)),
         };
         var table = Prefab("HammerTable", typeof(PieceTable)).GetComponent<PieceTable>();
         table.m_pieces.AddRange(new[] { scene[0], scene[2] });
@@ -102,7 +104,7 @@ static class Scene
         gui.SetActive(true);
         Language(Localization.instance.GetSelectedLanguage());
 
-        string world = Path.Combine(Saves, "world.db"), character = Path.Combine(Saves, "Tester.fch");
+        string world = Path.Combine(Saves, "world.db"), character = Path.Combine(Saves, Me.Name + ".fch");
         if (File.Exists(world))
         {
             var pkg = new ZPackage(File.ReadAllBytes(world));
@@ -115,13 +117,14 @@ static class Scene
             ZDOMan.instance.Load(pkg);
             foreach (var zdo in ZDOMan.instance.m_objectsByID.Values.ToList())
                 if (names.TryGetValue(zdo.m_uid.ID, out var name)) Placed[name] = ZNetScene.instance.CreateObject(zdo);
+                else if (zdo.GetPrefab() == "Player".GetStableHashCode()) ZDOMan.instance.DestroyZDO(zdo);
         }
         var player = new GameObject("Player");
         player.SetActive(false);
         player.AddComponent<ZNetView>();
         Player = player.AddComponent<Player>();
         player.SetActive(true);
-        Player.SetPlayerID(7, "Tester");
+        Player.SetPlayerID(Me.Id, Me.Name);
         Player.m_buildPieces = table;
         Player.m_localPlayer = Player;
         if (File.Exists(character))
@@ -146,11 +149,12 @@ static class Scene
             world.Write(go.GetComponent<ZNetView>().GetZDO().m_uid.ID);
         }
         ZDOMan.instance.Save(world);
-        File.WriteAllBytes(Path.Combine(Saves, "world.db"), world.GetArray());
+        // The world is the server's: a peer that joined keeps only its character.
+        if (!Program.Joining) File.WriteAllBytes(Path.Combine(Saves, "world.db"), world.GetArray());
         var profile = Game.instance.GetPlayerProfile();
         profile.SavePlayerData(Player);
         profile.Save();
-        File.WriteAllBytes(Path.Combine(Saves, "Tester.fch"), profile.m_savedData);
+        File.WriteAllBytes(Path.Combine(Saves, Me.Name + ".fch"), profile.m_savedData);
     }
 
     static Piece.Requirement Req(GameObject item, int amount) => new() { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount };
@@ -184,10 +188,26 @@ static class Scene
     public static Recipe Recipe(string item) =>
         ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item.name == item) ?? throw new ArgumentException("no recipe for " + item);
 
-    public static GameObject Place(GameObject prefab, string name, Vector3 at) => Placed[name] = UnityEngine.Object.Instantiate(prefab, at);
+    /// <summary>Loads an object into the world; its ZDO carries the name to the other peer.</summary>
+    public static GameObject Place(GameObject prefab, string name, Vector3 at)
+    {
+        Placed[name] = UnityEngine.Object.Instantiate(prefab, at);
+        Placed[name].GetComponent<ZNetView>()?.GetZDO().Set(NameKey, name);
+        return Placed[name];
+    }
+
+    const string NameKey = "host.name";
+
+    /// <summary>Whether an object of that name is here, placed by this peer or by the other one.</summary>
+    public static bool Find(string name)
+    {
+        foreach (var (zdo, view) in ZNetScene.instance.m_instances)
+            if (view && zdo.GetString(NameKey) == name) Placed[name] = view.gameObject;
+        return Placed.TryGetValue(name, out var go) && go;
+    }
 
     public static Container Chest(string name) =>
-        Placed.TryGetValue(name, out var go) && go ? go.GetComponentInChildren<Container>() ?? throw new ArgumentException(name + " has no container")
+        Find(name) && Placed[name] is var go ? go.GetComponentInChildren<Container>() ?? throw new ArgumentException(name + " has no container")
             : throw new ArgumentException("nothing placed as " + name);
 
     public static Inventory Inventory(string name) => name == null || name == "player" ? Player.GetInventory() : Chest(name).GetInventory();

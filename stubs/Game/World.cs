@@ -288,6 +288,12 @@ public class Container : MonoBehaviour
     public void RPC_RequestOpen(long uid, long playerID)
     {
         if (!CheckAccess(playerID)) return;
+        // Another peer has it open: it stays with that peer.
+        if (!m_nview.IsOwner() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1)
+        {
+            if (MessageHud.instance) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "$msg_inuse");
+            return;
+        }
         m_nview.ClaimOwnership();
         if (uid == ZNet.GetUID() && InventoryGui.instance) InventoryGui.instance.Show(this);
     }

@@ -91,10 +91,13 @@ public static class ContainerScan
 
     public static void Save(Container container) => container.Save();
 
-    /// <summary>Open in another player's window: the chest's ZDO says in use, and not for this player's.</summary>
+    /// <summary>
+    /// Open in another player's window: the chest's ZDO says in use, and not for this player's (only
+    /// the owner's window marks it).
+    /// </summary>
     public static bool InUseByAnother(Container container)
         => container.m_nview != null && container.m_nview.IsValid() && container.m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1
-            && !(InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer == container);
+            && !(InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer == container && container.m_nview.IsOwner());
 
     /// <summary>A shared chest: several players use it at once and its owner applies every change.</summary>
     public static bool SharedReach(Container container) => MultiUserChestYield.ModeFor(container) == SharedMode.Full;

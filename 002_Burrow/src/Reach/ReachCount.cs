@@ -77,7 +77,7 @@ static class ReachStock
         static void Postfix(Inventory __instance, string __0, int __1, ref int __result)
         {
             if (__instance != counted) return;
-            foreach (var container in ReachCount.Containers())
+            foreach (var container in ReachCount.Containers().Concat(ReachCount.SharedSnapshots()))
                 __result += ReachCount.CountIn(container, __0, __1, true);
         }
     }

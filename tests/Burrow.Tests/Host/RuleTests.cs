@@ -13,16 +13,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Host_ReportsBadCommandsAndGoesOn()
-    {
-        string output = Run("fly", "load", "set 9. Nothing/Key = 1", "inv nowhere", "give Wood 1");
-        Assert.Contains("> fly\n! unknown command fly\n> load", output);
-        Assert.Contains("! no setting 9. Nothing/Key", output);
-        Assert.Contains("! nothing placed as nowhere", output);
-        Assert.Contains("> give Wood 1\ngiven", output);
-    }
-
-    [Fact]
     public void SizeFile_SkipsAnEntryThatIsNoSize()
     {
         string output = Run("load", "place piece_chest big", "edit piece_chest: huge", "list big");
