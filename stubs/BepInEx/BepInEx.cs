@@ -97,7 +97,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public void LogDebug(object data) => Write("Debug", data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         private void Write(string level, object data) => Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);

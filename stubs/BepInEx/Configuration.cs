@@ -29,11 +29,9 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -257,8 +255,6 @@ namespace BepInEx.Configuration
 
         /// <summary>The main key went down this frame while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        /// <summary>The main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Append(MainKey));
         public static KeyboardShortcut Deserialize(string str)

@@ -69,7 +69,6 @@ public class ZPackage
 
     public byte[] GetArray() => stream.ToArray();
     public int GetPos() => (int)stream.Position;
-    public void SetPos(int pos) => stream.Position = pos;
     public int Size() => (int)stream.Length;
 }
 
@@ -154,13 +153,11 @@ public partial class ZDO
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 }

@@ -28,7 +28,6 @@ public class ZoneSystem : MonoBehaviour
     public HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
     private void Awake() => instance = this;
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Contains(key);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Add(key);
 }
 
 /// <summary>The item prefabs (by prefab name or its hash) and the recipes.</summary>
@@ -141,7 +140,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1, m_amountPerLevel = 1;
-        public bool m_recover = true;
         /// <summary>Level 0 or 1 (building, a fresh craft) costs m_amount; upgrading to level n costs (n-1) × m_amountPerLevel.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
@@ -315,7 +313,6 @@ public class Humanoid : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped && m_inventory.ContainsItem(item);
-    public void EquipItem(ItemDrop.ItemData item) => item.m_equipped = m_inventory.ContainsItem(item);
 
     /// <summary>Drops amount of the item on the ground where the character stands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

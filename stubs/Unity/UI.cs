@@ -14,11 +14,7 @@ namespace UnityEngine.UI
         public Sprite sprite;
         public bool preserveAspect;
     }
-    public sealed class Button : Behaviour
-    {
-        public event Action onClick;
-        public void Click() => onClick?.Invoke();
-    }
+    public sealed class Button : Behaviour { }
     public sealed class CanvasGroup : Behaviour
     {
         public bool interactable = true, blocksRaycasts = true;

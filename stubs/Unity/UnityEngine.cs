@@ -219,8 +219,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Vector3 position;
         public Vector3 localScale = new Vector3(1, 1, 1);
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -349,20 +347,16 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1, 1);
-        public static Color clear => new Color(0, 0, 0, 0);
     }
 
     public static class Mathf
     {
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static int Min(int a, int b) => Math.Min(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
         public static float Abs(float v) => Math.Abs(v);
         public static int Abs(int v) => Math.Abs(v);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
-        public static int RoundToInt(float v) => (int)Math.Round(v);
     }
 
     public class ScriptableObject : Object

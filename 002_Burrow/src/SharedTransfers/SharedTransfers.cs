@@ -113,10 +113,10 @@ internal sealed class SharedTransferService : IDisposable
         ZDO? zdo = NativeChestIdentity.Find(request.Chest, existing.State != InventoryDecision.Prepared, true);
         if (zdo == null || zdo.GetOwner() == 0)
         {
-            // After the intent has left Prepare, the owner may already have acted, so a missing or
+            // After the intent has left Prepared, the owner may already have acted, so a missing or
             // unowned chest cannot be turned into a denial.
             if (existing.State != InventoryDecision.Prepared) return OperationExecution<TransferReceipt>.RecoveryRequired();
-            // While still in Prepare, nothing has been sent, so a missing chest is settled durably
+            // While still in Prepared, nothing has been sent, so a missing chest is settled durably
             // as a denial.
             return SaveReceipt(key, request, TransferReceipt.Denied(request, "denied"));
         }
@@ -172,7 +172,7 @@ internal sealed class SharedTransferService : IDisposable
             byte[] encoded = TransferWire.Encode(receipt);
             if (outcome == null)
             {
-                // Receipts go straight from Prepare to Settled; they are immutable facts, with the
+                // Receipts go straight from Prepared to Committed; they are immutable facts, with the
                 // encoded receipt kept as the Before image.
                 outcome = receipts.Prepare(key, key, TransferWire.Hash(encoded), 0, encoded, encoded, null);
                 receipts.Transition(outcome, InventoryDecision.Decided);
@@ -180,7 +180,7 @@ internal sealed class SharedTransferService : IDisposable
             }
             else if (!outcome.Before.AsSpan().SequenceEqual(encoded)) return OperationExecution<TransferReceipt>.RecoveryRequired();
             InventoryDecisionRecord intent = intents!.Find(key)!;
-            // An intent still in Prepare was never sent to the owner, so it is aborted. A
+            // An intent still in Prepared was never sent to the owner, so it is aborted. A
             // committed one is settled by its receipt.
             if (intent.State == InventoryDecision.Prepared) intents.Transition(intent, InventoryDecision.Aborted);
             else if (intent.State == InventoryDecision.Decided) intents.Transition(intent, InventoryDecision.Committed);
@@ -252,8 +252,8 @@ internal sealed class TransferClientLedger : IDisposable
             outcomes = new(Path.Combine(directory, "outcome.bin"), 4096);
             debits = new(Path.Combine(directory, "debit.bin"), 4096);
             settlements = new(Path.Combine(directory, "settlement.bin"), 4096);
-            // Debit and settlement images are fixed once prepared, so any left in Prepare by a
-            // restart are promoted to Commit and applied.
+            // Debit and settlement images are fixed once prepared, so any left in Prepared by a
+            // restart are promoted to Decided and applied.
             foreach (InventoryDecisionJournal critical in new[] { debits, settlements })
                 foreach (InventoryDecisionRecord record in critical.Snapshot())
                     if (record.State == InventoryDecision.Prepared) critical.Transition(record, InventoryDecision.Decided);

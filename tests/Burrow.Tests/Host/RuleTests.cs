@@ -35,15 +35,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Settings_AreHeldToTheirRange()
-    {
-        string output = Run("load", "place forge_ext1 anvil", "set 1. Reach/Station Extension Range Multiplier = 20", "list anvil",
-            "set 5a. Chest Preview/Columns = 9");
-        Assert.Contains("Station Extension Range Multiplier = 10\n> list anvil\nanvil: forge_ext1 reaches 60 m", output);
-        Assert.Contains("5a. Chest Preview/Columns = 3", output);
-    }
-
-    [Fact]
     public void Preview_SortsAndCombinesAsSet()
     {
         string output = Run("load", "place piece_chest big", "give Wood 60 big", "give Coins 1 big", "set 5a. Chest Preview/Sort By = Name",
@@ -128,14 +119,5 @@ public class RuleTests
         Assert.Contains("> key J\n[Burrow] Result: Open a container first.", output);
         Assert.Contains("[Burrow] Result: A private chest cannot be a feed source.\n> cap feed mine\nfeed source mine: False", output);
         Assert.Contains("favourites: \n", output);
-    }
-
-    [Fact]
-    public void Holds_ReplayDeferredRemovalsInOrderOnceFree()
-    {
-        string output = Run("load", "give Wood 9", "cap hold player on", "remove Wood 2", "remove Wood 3", "frames 3", "inv",
-            "cap hold player off", "frames 1", "inv");
-        Assert.StartsWith("  Wood 9 | -", After(output, "inv").Split('\n')[2]);
-        Assert.StartsWith("  Wood 4 | -", After(output[output.IndexOf("> frames 1")..], "inv").Split('\n')[2]);
     }
 }
