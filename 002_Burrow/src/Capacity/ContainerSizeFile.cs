@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using BepInEx;
 using ZalraRia.Burrow;
 using ZalraRia.Burrow.Embedded.PatchGuard;
+using ZalraRia.Burrow.Embedded.SyncedConfig;
 using YamlDotNet.Serialization;
 
 namespace Burrow.Capacity;
@@ -51,15 +51,13 @@ public sealed class ContainerSizeFile : IDisposable
         + ContainerSizeDefaults.ChestsKey + ": " + DefaultChests + "\n";
 
     private readonly string path;
-    private readonly SynchronizationContext mainThread = SynchronizationContext.Current;
-    private readonly Timer watcher;
-    private DateTime seen;
+    private readonly FileWatcher watcher;
 
     public ContainerSizeFile(string path)
     {
         this.path = path;
         this.Read();
-        this.watcher = new Timer(_ => this.Check(), null, 1000, 1000);
+        this.watcher = new FileWatcher(path, 1000, this.Reload);
     }
 
     public ContainersModel Current { get; private set; }
@@ -78,25 +76,6 @@ public sealed class ContainerSizeFile : IDisposable
 
     public void Dispose() => this.watcher.Dispose();
 
-    private void Check()
-    {
-        DateTime written = File.GetLastWriteTimeUtc(this.path);
-        if (written == this.seen)
-        {
-            return;
-        }
-
-        this.seen = written;
-        if (this.mainThread != null)
-        {
-            this.mainThread.Post(_ => this.Reload(), null);
-        }
-        else
-        {
-            this.Reload();
-        }
-    }
-
     private void Reload() => Guard.Run("container sizes", () =>
     {
         this.Read();
@@ -106,7 +85,7 @@ public sealed class ContainerSizeFile : IDisposable
     /// <summary>An entry that is no size is logged and skipped; a file that cannot be read keeps the sizes it had.</summary>
     private void Read()
     {
-        this.seen = File.GetLastWriteTimeUtc(this.path);
+        this.watcher?.Seen();
         Dictionary<string, string> entries;
         try
         {

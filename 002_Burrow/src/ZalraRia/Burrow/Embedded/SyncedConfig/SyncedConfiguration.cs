@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -30,7 +28,6 @@ namespace ZalraRia.Burrow.Embedded.SyncedConfig
         private readonly List<ZNetPeer> accepted = new List<ZNetPeer>();
         private bool changed;
         private bool applying;
-        private readonly SynchronizationContext mainThread;
         private readonly List<ConfigEntryBase> synced = new List<ConfigEntryBase>();
         private ConfigEntry<bool> locking;
         /// <summary>
@@ -47,7 +44,6 @@ namespace ZalraRia.Burrow.Embedded.SyncedConfig
             this.name = name;
             this.version = version;
             this.minVersion = minVersion;
-            mainThread = SynchronizationContext.Current;
         }
 
         public ConfigFile Config { get; }
@@ -107,28 +103,7 @@ namespace ZalraRia.Burrow.Embedded.SyncedConfig
                 }
             }
 
-            string path = Config.ConfigFilePath;
-            DateTime seen = File.GetLastWriteTimeUtc(path);
-            ConfigWatcher = new Timer(_ =>
-            {
-                DateTime written = File.GetLastWriteTimeUtc(path);
-                if (written == seen)
-                {
-                    return;
-                }
-
-                seen = written;
-                // Reloaded on the game's thread where there is one, since the entries' handlers touch
-                // the scene.
-                if (mainThread != null)
-                {
-                    mainThread.Post(__ => Reload(), null);
-                }
-                else
-                {
-                    Reload();
-                }
-            }, null, interval, interval);
+            ConfigWatcher = new FileWatcher(Config.ConfigFilePath, interval, Reload);
         }
 
         /// <summary>Reads the edited file, so changed entries raise SettingChanged, then applies the server's values.</summary>
