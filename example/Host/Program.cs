@@ -318,13 +318,7 @@ static partial class Program
             System.IO.File.WriteAllText(SizesPath, written);
             read = () => sizes.Text == written;
         }
-        int frames = 0;
-        for (; !read() && frames < 500; frames++)
-        {
-            Thread.Sleep(20);
-            Frame();
-        }
-        Console.WriteLine(read() ? "read again by the plug-in" : "! the plug-in did not read the change");
+        Console.WriteLine(Until(read, 10_000) ? "read again by the plug-in" : "! the plug-in did not read the change");
     }
 
     static string SizesPath => Path.Combine(Paths.ConfigPath, Burrow.Plugin.PluginGuid + ".containers.yml");

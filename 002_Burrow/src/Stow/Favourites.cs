@@ -18,7 +18,9 @@ namespace Burrow.Stow
         public static bool IsFavouriteItem(ItemDrop.ItemData item) =>
             item != null && Has(ItemKey + ItemNames.PrefabName(item));
 
-        public static bool IsFavouriteSlot(Vector2i slot) => Has(SlotKey + slot.x + "," + slot.y);
+        public static bool IsFavouriteSlot(Vector2i slot) => Has(SlotId(slot));
+
+        static string SlotId(Vector2i slot) => SlotKey + slot.x + "," + slot.y;
 
         public static IEnumerable<string> FavouriteItemNames()
         {
@@ -36,7 +38,7 @@ namespace Burrow.Stow
 
         internal static void ToggleSlot()
         {
-            if (Held() is ItemDrop.ItemData item) Toggle(SlotKey + item.m_gridPos.x + "," + item.m_gridPos.y);
+            if (Held() is ItemDrop.ItemData item) Toggle(SlotId(item.m_gridPos));
         }
 
         static ItemDrop.ItemData Held()
