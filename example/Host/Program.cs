@@ -130,6 +130,21 @@ static partial class Program
                 Console.WriteLine(InventoryGui.instance.m_dragItem != null ? "holding " + w[1] : "put down " + w[1]);
                 break;
             case "craft": Craft(w[1]); break;
+            case "drop":
+                var player = Scene.Player;
+                var item = player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == w[1]) ?? throw new ArgumentException("no " + w[1]);
+                Console.WriteLine(player.DropItem(player.GetInventory(), item, int.Parse(w[2])) ? "dropped " + w[1] : "not dropped");
+                Frame();
+                break;
+            case "piles":
+                Console.WriteLine("piles: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>()
+                    .Where(d => Vector3.Distance(d.transform.position, Scene.Player.transform.position) <= 10)
+                    .Select(d => d.m_itemData.m_dropPrefab.name + " " + d.m_itemData.m_stack)));
+                break;
+            case "packpanel":
+                new GameObject("PackPanel").AddComponent<PackPanel>().Lay(int.Parse(w[1]), w.Length > 2 ? w[2] : "");
+                Console.WriteLine("PackPanel lays out the inventory");
+                break;
             case "stackall":
                 if (Scene.Chest(w[1]).m_nview.IsOwner())
                     Console.WriteLine("stacks placed: " + Scene.Chest(w[1]).GetInventory().StackAll(Scene.Player.GetInventory(), true));
@@ -356,5 +371,20 @@ static partial class Program
             Frame();
         }
         return task.Result;
+    }
+}
+
+/// <summary>
+/// A layout add-on as the chainloader loads it: its component, listed under its GUID, with the config
+/// entries Burrow reads (inventory layout on, a key stack and key items), and nothing more.
+/// </summary>
+[BepInPlugin(Burrow.Core.PackPanelLink.Guid, "PackPanel", "1.0.0")]
+sealed class PackPanel : BaseUnityPlugin
+{
+    public void Lay(int keyStack, string keyItems)
+    {
+        Config.Bind("1. Inventory", "Enabled", true).Value = true;
+        Config.Bind(Burrow.Core.PackPanelLink.KeySection, "Key Stack", keyStack).Value = keyStack;
+        Config.Bind(Burrow.Core.PackPanelLink.KeySection, "Key Items", keyItems).Value = keyItems;
     }
 }

@@ -73,6 +73,25 @@ public class JobTests
     }
 
     [Fact]
+    public void PackPanel_LaysOutTheTopRowFirstAndStacksItsKeyItems()
+    {
+        using var host = new HostRun();
+        string output = host.Run("load", "give Flint 1", "packpanel 100 Wood", "frames 50", "give Wood 80", "give Stone 1", "inv");
+        string[] player = After(output, "inv").Split('\n');
+        Assert.Equal("  Wood 80 | Stone 1 | - | - | - | - | - | -", player[1]);
+        Assert.StartsWith("  Flint 1 | -", player[2]);
+    }
+
+    [Fact]
+    public void Stacks_ADropJoinsThePileNearItUnlessStacksIsOff()
+    {
+        using var host = new HostRun();
+        string output = host.Run("load", "give Wood 10", "drop Wood 4", "drop Wood 3", "piles", "set 6. Stacks/Enabled = false", "drop Wood 2", "piles");
+        Assert.Contains("> piles\npiles: Wood 7\n", output);
+        Assert.Contains("> piles\npiles: Wood 7, Wood 2\n", output);
+    }
+
+    [Fact]
     public void StationExtensions_ReachTheMultiplierAndFollowItsChange()
     {
         using var host = new HostRun();
