@@ -75,7 +75,7 @@ static partial class Program
             case "take":
             {
                 var chest = Scene.Chest(w[2]);
-                var item = chest.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == w[3]) ?? throw new ArgumentException("no " + w[3]);
+                var item = Item(chest.GetInventory(), w[3]);
                 int code = Resolve<Func<object, object, Action, int>>("cyribex.storage.chest_take", V1)(chest, item, () => Console.WriteLine("delivered " + w[3]));
                 Console.WriteLine($"take {w[3]}: {code} ({TakeCodes[code]})");
                 break;

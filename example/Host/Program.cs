@@ -125,15 +125,14 @@ static partial class Program
                 break;
             case "close": InventoryGui.instance.Hide(); break;
             case "pick":
-                var picked = Scene.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == w[1]);
+                var picked = Item(Scene.Player.GetInventory(), w[1]);
                 InventoryGui.instance.OnSelectedItem(InventoryGui.instance.m_playerGrid, picked, picked.m_gridPos, InventoryGrid.Modifier.Select);
                 Console.WriteLine(InventoryGui.instance.m_dragItem != null ? "holding " + w[1] : "put down " + w[1]);
                 break;
             case "craft": Craft(w[1]); break;
             case "drop":
                 var player = Scene.Player;
-                var item = player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == w[1]) ?? throw new ArgumentException("no " + w[1]);
-                Console.WriteLine(player.DropItem(player.GetInventory(), item, int.Parse(w[2])) ? "dropped " + w[1] : "not dropped");
+                Console.WriteLine(player.DropItem(player.GetInventory(), Item(player.GetInventory(), w[1]), int.Parse(w[2])) ? "dropped " + w[1] : "not dropped");
                 Frame();
                 break;
             case "piles":
