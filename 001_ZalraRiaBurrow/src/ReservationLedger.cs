@@ -60,8 +60,9 @@ namespace ZalraRia.Burrow
                 bool same = existing.Plan.Costs.Count == normalized.Count && existing.Plan.Costs.Zip(normalized, (a, b) => a.ItemId == b.ItemId && a.Amount == b.Amount).All(s => s);
                 return new ReservationAdmission(same, same ? "Existing" : "IdentityConflict", same ? existing : null);
             }
-            // The ledger is capped at 4096 records. Rolled-back records still count toward the
-            // cap, because nothing here ever removes them.
+            // The ledger is capped at 4096 records. At the cap, rolled-back records are removed,
+            // so only queued ones keep a new reservation out.
+            if (records.Count >= 4096) foreach (TransactionKey done in records.Where(r => r.Value.State != AsyncReservationState.Queued).Select(r => r.Key).ToArray()) records.Remove(done);
             if (records.Count >= 4096) return new ReservationAdmission(false, "LedgerCapacity");
             if (!AllocationPlanner.TryAllocate(normalized, sources, holds, out AllocationPlan plan)) return new ReservationAdmission(false, "InsufficientMaterials");
             // A reservation lasts 10 seconds on the injected monotonic clock.

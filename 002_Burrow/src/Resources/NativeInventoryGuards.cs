@@ -202,11 +202,12 @@ namespace Burrow.Resources
         {
             if (deferredRemovals.Count == 0) return;
             // An entry is removed before it is invoked, so a throwing removal is not replayed
-            // again. The index advances only past entries that are still held.
+            // again. The index advances only past entries whose target or an Inventory argument is
+            // still held.
             for (int i = 0; i < deferredRemovals.Count;)
             {
                 var (inventory, method, args) = deferredRemovals[i];
-                if (Held(inventory)) { i++; continue; }
+                if (Held(inventory) || Array.Exists(args, arg => arg is Inventory other && Held(other))) { i++; continue; }
                 deferredRemovals.RemoveAt(i);
                 // Lets the InventoryWrites prefix pass the replayed call instead of queueing it
                 // again.

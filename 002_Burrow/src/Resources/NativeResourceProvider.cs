@@ -808,7 +808,8 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
 
     private void DropCleanup(Container chest)
     {
-        if (chest == null || !cleanupEntries.TryGetValue(chest, out var entry)) return;
+        // A plain reference check, so the entry of a destroyed chest is removed too.
+        if (chest is null || !cleanupEntries.TryGetValue(chest, out var entry)) return;
         if (entry.Node.List != null) cleanupQueue.Remove(entry.Node);
         entry.Archives?.Dispose();
         cleanupEntries.Remove(chest);

@@ -159,12 +159,13 @@ public class ReservationBookTests
     }
 
     [Fact]
-    public void TryReserve_RefusesPastLedgerCapacityEvenAfterRollback()
+    public void TryReserve_RefusesPastLedgerCapacityUntilOneRollsBack()
     {
         var big = new[] { new SourceSnapshot("chest", "owner", false, 1, true, new[] { new ItemStackSnapshot("s", "wood", 5000, "rev", 0) }) };
         for (int i = 0; i < 4096; i++) Assert.True(book.TryReserve(Identity("r" + i), Wood(1), big).Accepted);
-        book.Rollback(Identity("r0"));
         Assert.Equal("LedgerCapacity", book.TryReserve(Identity("next"), Wood(1), big).Code);
+        book.Rollback(Identity("r0"));
+        Assert.Equal("Reserved", book.TryReserve(Identity("next"), Wood(1), big).Code);
     }
 
     [Theory]

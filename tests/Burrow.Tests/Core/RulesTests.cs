@@ -257,9 +257,9 @@ public class RulesTests
     }
 
     [Theory]
-    [InlineData(12.341f, 12.345f)]
-    [InlineData(12.349f, 12.355f)]
-    public void SavedDurability_LandsMidStep(float loaded, float exact)
+    [InlineData(12.341f, 12.34f)]
+    [InlineData(12.349f, 12.35f)]
+    public void SavedDurability_RoundsToHundredths(float loaded, float exact)
     {
         Assert.Equal(exact, SavedDurability.Exact(loaded), 4);
     }
