@@ -151,7 +151,7 @@ public static class ChestItemTake {
     public static int Run(DurableInventoryParticipant participant,string id,string fingerprint,byte[] before,byte[] after,System.Action decide,System.Action deliver,out InventoryDecision state) {
         if (participant==null) throw new System.ArgumentNullException(nameof(participant));
         if (deliver==null) throw new System.ArgumentNullException(nameof(deliver));
-        state=participant.Prepare(id,id,fingerprint,before,after,SalvageMetadata,10d);
+        state=participant.Prepare(id,id,fingerprint,before,after,SalvageMetadata,DurableInventoryParticipant.HoldSeconds);
         if (state!=InventoryDecision.Prepared) return Unavailable;
         // A failing decide rolls the prepared record back, so nothing is taken.
         try { decide?.Invoke(); } catch (System.Exception) { state=participant.Rollback(id); return Unavailable; }

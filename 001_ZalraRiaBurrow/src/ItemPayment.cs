@@ -94,10 +94,10 @@ public static class ImagePayment
                 setCount(liveByKey[change.Key], change.Count);
                 break;
             case ImageStep.Remove:
-                var kept = liveByKey[change.Key];
+                var removedItem = liveByKey[change.Key];
                 // Items are found by reference, because two stacks in the same slot can be equal.
-                live.RemoveAt(IndexOf(live, kept));
-                removed.Add(kept);
+                live.RemoveAt(IndexOf(live, removedItem));
+                removed.Add(removedItem);
                 break;
             case ImageStep.Replace:
                 var replaced = liveByKey[change.Key];

@@ -13,7 +13,7 @@ namespace ZalraRia.Burrow
         /// A NaN or infinite multiplier falls back to 1, which means no extension; any other value
         /// is clamped to the range 1 to 10.
         /// </summary>
-        public static float Clamp(float multiplier) { return float.IsNaN(multiplier) || float.IsInfinity(multiplier) ? 1f : Math.Max(Min, Math.Min(Max, multiplier)); }
+        public static float Clamp(float multiplier) { return float.IsNaN(multiplier) || float.IsInfinity(multiplier) ? Min : Math.Max(Min, Math.Min(Max, multiplier)); }
         public float Effective(string prefab, float current, float multiplier)
         {
             if (prefab == null) throw new ArgumentNullException("prefab");
