@@ -50,10 +50,10 @@ internal static class HoldCleanupEvents
         // for the new one.
         Forget(chest);
         held[chest] = new Entry { Source = source, View = view, Owned = owned };
-        if (!sources.TryGetValue(source, out var source_set)) sources[source] = source_set = new HashSet<Container>();
-        source_set.Add(chest);
-        if (!views.TryGetValue(view, out var view_set)) views[view] = view_set = new HashSet<Container>();
-        view_set.Add(chest);
+        if (!sources.TryGetValue(source, out var sourceChests)) sources[source] = sourceChests = new HashSet<Container>();
+        sourceChests.Add(chest);
+        if (!views.TryGetValue(view, out var viewChests)) views[view] = viewChests = new HashSet<Container>();
+        viewChests.Add(chest);
         Changed?.Invoke(chest, true);
     }
     internal static void Forget(Container? chest)
@@ -61,10 +61,10 @@ internal static class HoldCleanupEvents
         // This is a plain reference check, not Unity's, so entries for destroyed chests can still
         // be removed.
         if (chest is null || !held.Remove(chest, out var entry)) return;
-        var sources_for_id = sources[entry.Source]; sources_for_id.Remove(chest);
-        if (sources_for_id.Count == 0) sources.Remove(entry.Source);
-        var views_for_owner = views[entry.View]; views_for_owner.Remove(chest);
-        if (views_for_owner.Count == 0) views.Remove(entry.View);
+        var sourceChests = sources[entry.Source]; sourceChests.Remove(chest);
+        if (sourceChests.Count == 0) sources.Remove(entry.Source);
+        var viewChests = views[entry.View]; viewChests.Remove(chest);
+        if (viewChests.Count == 0) views.Remove(entry.View);
         Changed?.Invoke(chest, false);
     }
     internal static void CheckOwner(Container chest)

@@ -395,9 +395,9 @@ namespace Burrow.Resources
         /// </summary>
         internal static void WriteKeys(Container chest, Action<ZDO> write)
         {
-            ZDO source = chest.m_nview.GetZDO(); uint before = source.DataRevision;
-            write(source);
-            if (chest.m_nview.IsOwner() && chest.m_lastRevision == before) chest.m_lastRevision = source.DataRevision;
+            ZDO zdo = chest.m_nview.GetZDO(); uint before = zdo.DataRevision;
+            write(zdo);
+            if (chest.m_nview.IsOwner() && chest.m_lastRevision == before) chest.m_lastRevision = zdo.DataRevision;
             HoldChanged?.Invoke(chest);
         }
         internal void Hold(string source, bool decided, double seconds = 10)

@@ -324,15 +324,15 @@ namespace Burrow.Resources
                 string name = __originalMethod.Name;
                 // The classification depends on the method name, whether it returns void, and
                 // whether the inventory is inside its own Load.
-                HeldWrite method = InventoryHoldRules.Classify(
+                HeldWrite write = InventoryHoldRules.Classify(
                     name, __originalMethod is MethodInfo info && info.ReturnType == typeof(void),
                     Loading(__instance));
-                if (method == HeldWrite.Allow) return true;
-                if (method == HeldWrite.Defer)
+                if (write == HeldWrite.Allow) return true;
+                if (write == HeldWrite.Defer)
                 {
                     // The queue is capped at 256. Beyond that, writes run at once rather than
                     // being dropped, and the warning is logged once.
-                    if (deferredRemovals.Count >= 256)
+                    if (deferredRemovals.Count >= InventoryHoldRules.MaxDeferred)
                     {
                         if (!warnedDeferLimit)
                         {
@@ -454,7 +454,7 @@ namespace Burrow.Resources
                     typeof(Fireplace), typeof(Smelter), typeof(CookingStation),
                     typeof(Fermenter), typeof(ItemStand), typeof(ArmorStand), typeof(OfferingBowl)
                 };
-                string[] opening = { "DropItem", "ConsumeItem", "UseItem", "DoCrafting", "TryPlacePiece",
+                string[] actions = { "DropItem", "ConsumeItem", "UseItem", "DoCrafting", "TryPlacePiece",
                     "BuySelectedItem", "SellSelectedItem", "Interact", "OnAddFuel", "OnAddOre",
                     "OnAddItem" };
                 // DeclaredOnly keeps each type to its own methods. Player.Interact is excluded,
@@ -463,7 +463,7 @@ namespace Burrow.Resources
                     foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.Public |
                                                                   BindingFlags.NonPublic |
                                                                   BindingFlags.DeclaredOnly))
-                        if (opening.Contains(method.Name) &&
+                        if (actions.Contains(method.Name) &&
                             !(type == typeof(Player) && method.Name == nameof(Player.Interact)))
                             yield return method;
             }

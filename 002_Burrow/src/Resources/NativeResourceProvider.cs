@@ -555,32 +555,32 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
     {
         // Return codes: 0 paid, 1 busy or held, 2 item changed or gone, 3 unavailable. Inventory work
         // must run on the Unity thread.
-        if (Thread.CurrentThread.ManagedThreadId != unityThread || disposed || chest == null || listed == null || deliver == null) return 3;
-        if (Unavailable || Busy || !Open()) return 3;
+        if (Thread.CurrentThread.ManagedThreadId != unityThread || disposed || chest == null || listed == null || deliver == null) return ChestItemTake.Unavailable;
+        if (Unavailable || Busy || !Open()) return ChestItemTake.Unavailable;
         string? pending = salvageRecovery.PendingId;
         // A pending salvage must finish before any new take starts, whatever the chest or item asked
         // for.
         if (pending is not null) return ContinueSalvage(chest, pending, deliver);
-        if (!Burrow.Integration.ChestSalvageLink.Reachable(chest)) return 3;
+        if (!Burrow.Integration.ChestSalvageLink.Reachable(chest)) return ChestItemTake.Unavailable;
         Player player = Player.m_localPlayer;
         if (IsLocked(chest.GetInventory()) || NativeInventoryGuards.Held(chest.GetInventory(), true)
             || NativeInventoryGuards.ForeignHold(chest.m_nview)
             || Plugin.Instance?.Transfers?.IsLocked(player.GetInventory()) == true
-            || NativeInventoryGuards.Held(player.GetInventory(), true)) return 1;
-        if (!Burrow.Core.ContainerScan.Claim(chest)) return 1;
+            || NativeInventoryGuards.Held(player.GetInventory(), true)) return ChestItemTake.Pending;
+        if (!Burrow.Core.ContainerScan.Claim(chest)) return ChestItemTake.Pending;
         Inventory inventory = chest.GetInventory();
         Vector2i slot = listed.m_gridPos;
         ItemData actual = inventory.GetItemAt(slot.x, slot.y);
         if (actual == null || !TakeIdentity(actual).SequenceEqual(TakeIdentity(listed))
-            || Mathf.Abs(actual.m_durability - listed.m_durability) > .015f) return 2;
-        if (!journal!.CanAdmit) return 3;
+            || Mathf.Abs(actual.m_durability - listed.m_durability) > .015f) return ChestItemTake.Changed;
+        if (!journal!.CanAdmit) return ChestItemTake.Unavailable;
         NativeImage before = new NativeSource(chest, player).Image();
         Inventory proof = before.Load();
         // Proof is a round-trip of the chest image; a mismatch means the encoding cannot faithfully
         // reproduce the chest, so no decision is written.
-        if (!NativeBundleStore.Bytes(proof).SequenceEqual(before.Data)) return 3;
+        if (!NativeBundleStore.Bytes(proof).SequenceEqual(before.Data)) return ChestItemTake.Unavailable;
         ItemData removed = proof.GetItemAt(slot.x, slot.y);
-        if (removed == null) return 2;
+        if (removed == null) return ChestItemTake.Changed;
         proof.GetAllItems().Remove(removed);
         NativeImage after = before.Copy();
         after.Data = NativeBundleStore.Bytes(proof);
@@ -607,7 +607,7 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
     {
         Inventory inventory = chest.GetInventory();
         if (inventory is null || store is null || participant is null || !store.Contains(id, inventory))
-            return 1;
+            return ChestItemTake.Pending;
         ZalraRia.Burrow.InventoryDecision decision = participant.Commit(id);
         bool delivered = false;
         try
@@ -627,18 +627,18 @@ public sealed class NativeResourceProvider : IAsyncResourceProvider, IDisposable
         }
         // Delivery or a commit counts as success; RecoveryRequired maps to busy, Aborted to item
         // changed, and anything else to unavailable.
-        return delivered || decision == ZalraRia.Burrow.InventoryDecision.Committed ? 0
-            : decision == ZalraRia.Burrow.InventoryDecision.RecoveryRequired ? 1
-            : decision == ZalraRia.Burrow.InventoryDecision.Aborted ? 2 : 3;
+        return delivered || decision == ZalraRia.Burrow.InventoryDecision.Committed ? ChestItemTake.Taken
+            : decision == ZalraRia.Burrow.InventoryDecision.RecoveryRequired ? ChestItemTake.Pending
+            : decision == ZalraRia.Burrow.InventoryDecision.Aborted ? ChestItemTake.Changed : ChestItemTake.Unavailable;
     }
 
     private static byte[] TakeIdentity(ItemData item)
     {
-        ItemData held = item.Clone();
-        held.m_equipped = false;
-        held.m_durability = 0;
+        ItemData copy = item.Clone();
+        copy.m_equipped = false;
+        copy.m_durability = 0;
         ZPackage package = new();
-        Burrow.Shared.ItemPacket.Write(package, held);
+        Burrow.Shared.ItemPacket.Write(package, copy);
         return package.GetArray();
     }
 
