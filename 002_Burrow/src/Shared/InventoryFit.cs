@@ -161,12 +161,12 @@ namespace Burrow.Shared
                 }
                 foreach (ItemDrop.ItemData held in inventory.GetAllItems())
                 {
-                    int base0;
+                    int stackBefore;
                     // Stacks absent from the snapshot start from 0, so new stacks count in full.
-                    base0 = before.TryGetValue(held, out int value) ? value : 0;
-                    int rise = held.m_stack - base0;
+                    stackBefore = before.TryGetValue(held, out int value) ? value : 0;
+                    int rise = held.m_stack - stackBefore;
                     if (rise <= 0 || !Stacks(held, moving)) continue;
-                    entries.Add(new Entry(held, base0, rise));
+                    entries.Add(new Entry(held, stackBefore, rise));
                     added += rise;
                 }
                 return added == expected;

@@ -84,8 +84,8 @@ internal static class OwnerDecisionCodec
             if (reader.ReadInt32() != 1) throw new InvalidDataException("Owner metadata version.");
             MetadataValue value = new MetadataValue
             {
-                Request = TransferWire.Decode(Blob(reader, 16 * 1024)),
-                Receipt = TransferWire.Receipt(Blob(reader, 16 * 1024))
+                Request = TransferWire.Decode(Blob(reader, TransferWire.Maximum)),
+                Receipt = TransferWire.Receipt(Blob(reader, TransferWire.Maximum))
             };
             if (!value.Receipt.Matches(value.Request) || value.Receipt.Disposition == TransferDisposition.Recovery)
             {
@@ -236,7 +236,7 @@ internal static class OwnerDecisionCodec
     {
         // The running stream position must stay within 8 MiB as well, which caps the combined size
         // of all blobs in one write.
-        if (bytes == null || bytes.Length > MaximumDecoded || writer.BaseStream.Position + 4 + bytes.Length > 8 << 20)
+        if (bytes == null || bytes.Length > MaximumDecoded || writer.BaseStream.Position + 4 + bytes.Length > MaximumDecoded)
         {
             throw new InvalidDataException("Owner image exceeds bound.");
         }

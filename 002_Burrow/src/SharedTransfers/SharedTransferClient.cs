@@ -155,12 +155,12 @@ namespace Burrow.SharedTransfers {
             if (!passes.Due(now, settled)) return;
             // These counts are taken before the pass. If nothing changed and nothing is waiting,
             // the gate stalls until the next retry time.
-            var root = verified.Count; var blocked = ledger.Incomplete.Count;
+            var verifiedBefore = verified.Count; var incompleteBefore = ledger.Incomplete.Count;
             Pass();
             // The ledger may be cleared during the pass.
             if (ledger == null) return;
             if (!fault) reopen.Wake();
-            if (!held || pending != null || callbackRoot.Length > 0 || verified.Count != root || ledger.Incomplete.Count != blocked) passes.Working(now);
+            if (!held || pending != null || callbackRoot.Length > 0 || verified.Count != verifiedBefore || ledger.Incomplete.Count != incompleteBefore) passes.Working(now);
             else passes.Stalled(now, retry.NextAt);
         }
         void Pass() {

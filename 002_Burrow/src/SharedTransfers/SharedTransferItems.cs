@@ -30,7 +30,7 @@ internal static class SharedTransferItems {
     }
     static ZPackage Body(TransferRequest request) {
         // The size is bounded at 16 KiB before any parsing.
-        if (request.Body.Length > 16 * 1024) throw new InvalidDataException("Transfer body bound.");
+        if (request.Body.Length > TransferWire.Maximum) throw new InvalidDataException("Transfer body bound.");
         ZPackage packet = new(request.Body);
         ChestRequests.Header header = ChestRequests.ReadHeader(packet);
         // The header's player id must match the requesting actor.
@@ -276,9 +276,9 @@ internal static class SharedTransferItems {
             // Rows are visited starting one below the top, with the first row last. For example,
             // rows = 4 gives the order 1, 2, 3, 0. If rows is 0 the loop never runs, so the modulo
             // is never reached.
-            int reversed = (row + 1) % rows;
+            int rotatedRow = (row + 1) % rows;
             for (int column = 0; column < width && remaining > 0; column++)
-                if (inventory.GetItemAt(column, reversed) is null) Place(new Vector2i(column, reversed));
+                if (inventory.GetItemAt(column, rotatedRow) is null) Place(new Vector2i(column, rotatedRow));
         }
         // False means some of the item did not fit. The inventory passed in may already hold the
         // part that was placed.

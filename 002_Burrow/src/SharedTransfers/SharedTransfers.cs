@@ -136,10 +136,10 @@ internal sealed class SharedTransferService : IDisposable
             string owner = zdo.GetOwner().ToString(CultureInfo.InvariantCulture);
             // Command identity binds root, session, sender, owner and the
             // execution attempt; a restarted attempt is a new execution identity.
-            string request2Id = TransferWire.Hash(request.Root + "|" + context.Session.SessionId +
+            string commandId = TransferWire.Hash(request.Root + "|" + context.Session.SessionId +
                 "|" + sender + "|" + owner + "|" + context.Identity.RequestId);
             task = CruciblePlugin.PeerCommandClient.SendAsync<OwnerCommand, TransferReceipt>(owner,
-                "cyribex.burrow.transfer.owner", request2Id,
+                "cyribex.burrow.transfer.owner", commandId,
                 new OwnerCommand { Request = request, SenderPeer = sender }, System.Threading.CancellationToken.None);
             pending[key] = task;
         }
