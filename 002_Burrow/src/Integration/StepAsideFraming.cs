@@ -166,16 +166,16 @@ namespace Burrow.Integration
             // Each module is reported at most once, because Add returns false for a module already
             // in the set.
             if (from == null || !reportedModules.Add(moduleId)) return;
-            var victim = new ZalraRia.Cyribex.Crucible.SourceMod(from.Guid, from.Name);
+            var sourceMod = new ZalraRia.Cyribex.Crucible.SourceMod(from.Guid, from.Name);
             var product = catalog != null ? TranslationProduct : null;
             // Modules reported without a HUD notice only write an entry to the log.
             if (hudNotice)
                 CyribexStepAside.ReportModule(
-                    "com.cyribex.burrow", moduleId, victim, product, textKey);
+                    "com.cyribex.burrow", moduleId, sourceMod, product, textKey);
             else
             {
                 var report = new ModuleStepAside("com.cyribex.burrow",
-                    moduleId, victim, textKey);
+                    moduleId, sourceMod, textKey);
                 ZalraRia.Cyribex.Crucible.Plugin.Services.StepAside.ReportModule(report);
                 Plugin.Log?.LogInfo(CyribexStepAside.ModuleNotice(report, product));
             }
@@ -215,17 +215,17 @@ namespace Burrow.Integration
         public static void Tick()
         {
             if (control == null || icon == null) return;
-            var v = Localization.instance != null ? Localization.instance.GetSelectedLanguage() : "";
+            var selectedLanguage = Localization.instance != null ? Localization.instance.GetSelectedLanguage() : "";
             var chosen = Salvages ? 1 : 0;
             // Redraws only when the mode or language changes, or when a retry for the hammer icon
             // is due.
-            if (chosen == shown && string.Equals(v, language, StringComparison.Ordinal) && Time.unscaledTime < retryHammer) return;
+            if (chosen == shown && string.Equals(selectedLanguage, language, StringComparison.Ordinal) && Time.unscaledTime < retryHammer) return;
             var tool = chosen == 1 ? Hammer() : null;
             shown = chosen;
             // If the hammer icon is not loaded yet, for example before ObjectDB exists, it is
             // tried again about once a second.
             retryHammer = chosen == 1 && tool == null ? Time.unscaledTime + 1f : float.MaxValue;
-            language = v;
+            language = selectedLanguage;
             icon.sprite = tool != null ? tool : StowSprites.Bin;
             icon.preserveAspect = true;
             icon.color = Color.white;

@@ -1,5 +1,4 @@
 using ZalraRia.Cyribex.Crucible;
-using KitScreen = ZalraRia.Cyribex.Crucible.UI.KitForged;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -32,13 +31,13 @@ namespace Burrow.Look
             text.text = caption;
             text.color = Caption;
             text.enableAutoSizing = true;
-            text.fontSizeMin = 9f;
-            text.fontSizeMax = 16f;
+            text.fontSizeMin = ButtonRowStyle.CaptionMinSize;
+            text.fontSizeMax = ButtonRowStyle.CaptionMaxSize;
             text.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             text.overflowMode = TMPro.TextOverflowModes.Truncate;
             var padding = ButtonRowStyle.CaptionMargin;
             text.margin = new Vector4(padding.R, padding.G, padding.B, padding.A);
-            KitScreen.Button(go.GetComponent<Button>());
+            ZalraRia.Cyribex.Crucible.UI.KitForged.Button(go.GetComponent<Button>());
         }
     }
 

@@ -22,9 +22,9 @@ public static class StationExtensionReach
         // Synced from the server and held to 1 to 10; at 2 an extension with a vanilla distance of
         // 5 reaches 10.
         Multiplier = synced.Bind("1. Reach", "Station Extension Range Multiplier",
-            2f, "Upgrade tools (anvils, tanning rack, chopping block, adze and the other station extensions) connect to their "
+            StationExtensionRange.Default, "Upgrade tools (anvils, tanning rack, chopping block, adze and the other station extensions) connect to their "
             + "crafting station this many times farther than in vanilla. 1 is vanilla.",
-            synced: true, acceptable: new AcceptableValueRange<float>(1f, 10f));
+            synced: true, acceptable: new AcceptableValueRange<float>(StationExtensionRange.Min, StationExtensionRange.Max));
         // A live change rescales every extension already spawned, not only ones created
         // afterwards.
         Multiplier.SettingChanged += Guard.Wrap("station extension range",
