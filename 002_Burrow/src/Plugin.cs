@@ -96,7 +96,7 @@ public sealed class Plugin : BaseUnityPlugin
             contractLimit: new Version(0, 1),
             policy: MultiplayerPolicy.Required,
             familyCommand: "Hoard"));
-        Synced = new SyncedConfiguration(this, Logger, PluginName, PluginVersion, VersionFloor.OldestAccepted(PluginVersion), osmInserted: true);
+        Synced = new SyncedConfiguration(this, Logger, PluginName, PluginVersion, VersionFloor.OldestAccepted(PluginVersion), modRequired: true);
         LockConfiguration = Synced.BindLocking(
             "General",
             "Lock Configuration",

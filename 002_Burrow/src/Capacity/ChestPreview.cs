@@ -161,7 +161,7 @@ public static class ChestPreview
         group.interactable = false;
         group.blocksRaycasts = false;
 
-        title = KitCanvas.Text(panel, "Title", "", 18, TitleColour, TextAlignmentOptions.Center);
+        title = KitCanvas.Text(panel, "Title", "", TitleSize, TitleColour, TextAlignmentOptions.Center);
         more = KitCanvas.Text(panel, "More", "", 16, KitUnity.Colour(KitPalette.TabDimText), TextAlignmentOptions.Left);
 
         // The panel starts hidden; Tick turns it on only after the first Build.
@@ -238,7 +238,7 @@ public static class ChestPreview
         // Height in interface units: the title band (8 + 32 + 8) plus the tallest column, plus one
         // row for the '+ n more' line when rows are cut, or one for the empty note when there are
         // no rows. Example: 10 rows over 2 columns of 5 with 3 hidden gives 48 + 125 + 25 = 198.
-        var height = 8 + 32 + 8 + tallest * RowHeight + (hidden > 0 ? RowHeight : 0) + (rows.Count == 0 ? RowHeight : 0);
+        var height = Pad + TitleHeight + Pad + tallest * RowHeight + (hidden > 0 ? RowHeight : 0) + (rows.Count == 0 ? RowHeight : 0);
         // Each column is ColumnWidth wide, plus 8 on either side: 3 columns of 284 make a panel
         // 868 wide.
         panel!.sizeDelta = new Vector2(width * counts.Length + 16, height);
@@ -249,7 +249,7 @@ public static class ChestPreview
                                                 PreviewSettings.CapacityFormat.Value);
         // An empty capacity format leaves only the name, without the two spaces.
         title!.text = capacity.Length > 0 ? $"{name}  {capacity}" : name;
-        Rect(title.rectTransform, 8, 8, width * counts.Length, TitleHeight);
+        Rect(title.rectTransform, Pad, Pad, width * counts.Length, TitleHeight);
 
         // Rows are laid out down each column in turn, so row counts from Columns must add up to
         // rows.Count or rows[row] would run past the end.
@@ -259,7 +259,7 @@ public static class ChestPreview
         {
             // Rows start at y 40, under the 8 padding and 32 title band; x moves by one column
             // width per column after the left padding of 8.
-            AddRow(rows[row], 8 + column * width, 40 + i * RowHeight, width);
+            AddRow(rows[row], Pad + column * width, 40 + i * RowHeight, width);
             row++;
         }
 
@@ -267,7 +267,7 @@ public static class ChestPreview
                   : rows.Count == 0 ? Language.Localize("$piece_container_empty") : "";
         // The extra line sits right under the tallest column, matching the row the height reserved
         // for it.
-        Rect(more.rectTransform, 8, 40 + tallest * RowHeight, width * counts.Length, RowHeight);
+        Rect(more.rectTransform, Pad, 40 + tallest * RowHeight, width * counts.Length, RowHeight);
 
         // Only the background uses BackgroundAlpha; the whole panel's opacity is set apart through
         // the CanvasGroup in Place.
@@ -326,7 +326,7 @@ public static class ChestPreview
     {
         // Placement is by anchors relative to the parent, so without a RectTransform parent the
         // panel keeps its last position.
-        if (panel!.parent is not RectTransform canvas)
+        if (panel!.parent is not RectTransform)
             return;
         // Anchor and pivot together put the panel's left edge at PositionX of the screen width and
         // its vertical middle at PositionY from the bottom; the default 0.641 on a 1920 wide

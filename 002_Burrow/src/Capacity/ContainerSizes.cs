@@ -70,7 +70,7 @@ public static class ContainerSizes
     private static Dictionary<string, ContainerSize> Wanted(Dictionary<string, Container> prefabs)
     {
         Dictionary<string, ContainerSize> wanted = new Dictionary<string, ContainerSize>(StringComparer.OrdinalIgnoreCase);
-        ContainersModel model = CapacityModule.Set?.Current as ContainersModel;
+        ContainersModel model = CapacityModule.Set?.Current;
         // Disabled settings or a missing model give an empty result, so ApplyAll restores every
         // managed prefab.
         if (!CapacitySettings.Enabled.Value || model == null)

@@ -29,7 +29,7 @@ public static class InventoryOrder
         }
 
         // No empty slot gives (-1, -1). Returning false skips the game's method.
-        __result = new Vector2i(-1, -1);
+        __result = ChestOps.NoSlot;
         return false;
     }
 }

@@ -36,8 +36,8 @@ namespace ZalraRia.Burrow.Embedded.SyncedConfig
         /// </summary>
         private Dictionary<ConfigDefinition, string> server;
 
-        // The name and version pair serve the exchange between peers; osmInserted is not used here.
-        public SyncedConfiguration(BaseUnityPlugin plugin, ManualLogSource log, string name, string version, string minVersion, bool osmInserted)
+        // The name and version pair serve the exchange between peers; modRequired is not used here.
+        public SyncedConfiguration(BaseUnityPlugin plugin, ManualLogSource log, string name, string version, string minVersion, bool modRequired)
         {
             Config = plugin.Config;
             this.log = log;
