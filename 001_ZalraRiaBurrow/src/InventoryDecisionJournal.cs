@@ -278,9 +278,7 @@ public sealed class InventoryDecisionJournal:IDisposable{
     // New settled records are independent, so trim only that unterminated tail
     // before appending; complete older records are never rewritten.
     string settledPath=source+SettledSuffix;
-    if(File.Exists(settledPath)){byte[]current=File.ReadAllBytes(settledPath);
-     if(current.Length!=0&&current[^1]!=(byte)'\n'){int cut=Array.LastIndexOf(current,(byte)'\n')+1;
-      using var writer=new FileStream(settledPath,FileMode.Open,FileAccess.Write,FileShare.None);writer.SetLength(cut);writer.Flush(true);}}
+    CutTornLine(settledPath);
     foreach(var settled in finished)lines.Append("S1\t").Append(Field(settled.Key)).Append('\t').Append(Field(settled.Value.Item1)).Append('\t').Append(((int)settled.Value.Item2).ToString(CultureInfo.InvariantCulture)).Append('\n');
     // Publish (line + flush) entirely before the generation replace and never
     // overwrite an existing index; a duplicated settled line left by an earlier
